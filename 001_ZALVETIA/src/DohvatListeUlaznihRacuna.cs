@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace ZALVETIA
+{
+    /// <summary>
+    /// Fetches the list of incoming invoices, saving the raw JSON and returning its record count.
+    /// </summary>
+    public class DohvatListeUlaznihRacuna
+    {
+        private static void LogError(string server, string msg)
+        {
+            try
+            {
+                string log = string.Format("{0:yyyy-MM-dd HH:mm:ss} [{1}]  {2}{3}",
+                    DateTime.Now, server, msg, Environment.NewLine);
+
+                File.AppendAllText(
+                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mysql_log.txt"),
+                    log
+                );
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Returns NumberOfRecords as text, or "Error"; TLS 1.2 is set directly here instead of
+        /// through ApiInit.
+        /// </summary>
+        public static string DohvatiListuUlaznihRacuna(
+            string url, string token, string messageId, string companyGuid,
+            string dateFrom, string dateTo, string file_result)
+        {
+            // Overwrites the process-wide protocol set, not just for this request.
+            System.Net.ServicePointManager.SecurityProtocol =
+                System.Net.SecurityProtocolType.Tls12;
+
+            try
+            {
+                // No onlyP12 field here, unlike the outgoing list; values are appended without URL
+                // encoding.
+                string postData =
+                    "MessageId=" + messageId +
+                    "&CompanyGuid=" + companyGuid +
+                    "&DateFrom=" + dateFrom +
+                    "&DateTo=" + dateTo +
+                    "&UniqueIdFrom=1" +
+                    "&UniqueIdTo=9999999";
+
+                using (HttpClient httpClient = new HttpClient())
+                using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url.Trim()))
+                {
+                    request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+
+                    request.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(postData));
+                    request.Content.Headers.ContentType =
+                        new MediaTypeHeaderValue("application/x-www-form-urlencoded");
+
+                    var response = httpClient.SendAsync(
+                        request,
+                        HttpCompletionOption.ResponseContentRead
+                    ).GetAwaiter().GetResult();
+
+                    string responseString =
+                        response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        LogError(url, string.Format(
+                            "HTTP {0} {1} | {2}",
+                            (int)response.StatusCode,
+                            response.ReasonPhrase,
+                            responseString));
+                        return "Error";
+                    }
+
+                    // The raw body is saved before parsing, so file_result can exist even when
+                    // "Error" is returned.
+                    File.WriteAllText(file_result, responseString, Encoding.UTF8);
+
+                    // Higijenski parse: case-insensitive
+                    try
+                    {
+                        JObject json = JObject.Parse(responseString);
+
+                        JToken value1 = null;
+                        // Exact spellings first, then a case-insensitive scan, because JObject
+                        // indexing is case-sensitive.
+                        value1 = json["NumberOfRecords"] ?? json["numberOfRecords"];
+
+                        if (value1 == null)
+                        {
+                            foreach (var p in json.Properties())
+                            {
+                                if (string.Equals(p.Name, "NumberOfRecords", StringComparison.OrdinalIgnoreCase))
+                                {
+                                    value1 = p.Value;
+                                    break;
+                                }
+                            }
+                        }
+
+                        if (value1 == null)
+                        {
+                            LogError(url, "NumberOfRecords NOT FOUND (any case) | RAW=" + responseString);
+                            return "Error";
+                        }
+
+                        // Numeric tokens render as plain digits, e.g. 42 becomes "42".
+                        return value1.ToString();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogError(url, "JSON PARSE ERROR: " + ex.Message + " | RAW=" + responseString);
+                        return "Error";
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogError(url, "EXCEPTION: " + ex.ToString());
+                return "Error";
+            }
+        }
+    }
+}

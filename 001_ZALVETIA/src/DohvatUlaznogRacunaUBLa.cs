@@ -1,0 +1,144 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace ZALVETIA
+{
+    /// <summary>
+    /// Fetches one incoming invoice and writes its decoded UBL document to a file.
+    /// </summary>
+    public class DohvatUlaznogRacunaUBLa
+    {
+        private static void LogError(string server, string msg)
+        {
+            try
+            {
+                string log = string.Format("{0:yyyy-MM-dd HH:mm:ss} [{1}]  {2}{3}",
+                    DateTime.Now, server, msg, Environment.NewLine);
+
+                File.AppendAllText(
+                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mysql_log.txt"),
+                    log
+                );
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Returns 1 when file_result holds the decoded document, 0 otherwise; file_result is only
+        /// written on full success.
+        /// </summary>
+        public static int DohvatiUlazniRacunUBLa(
+            string url, string token, string messageId, string guid, string file_result)
+        {
+            ApiInit.Init();
+
+            try
+            {
+                // Values are appended without URL encoding.
+                string postData1 =
+                    "MessageId=" + messageId +
+                    "&Guid=" + guid;
+
+                using (HttpClient httpClient = new HttpClient())
+                using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url.Trim()))
+                {
+                    request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+
+                    request.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(postData1));
+                    request.Content.Headers.ContentType =
+                        new MediaTypeHeaderValue("application/x-www-form-urlencoded");
+
+                    var response = httpClient.SendAsync(
+                        request,
+                        HttpCompletionOption.ResponseContentRead
+                    ).GetAwaiter().GetResult();
+
+                    string responseString =
+                        response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        LogError(url, string.Format(
+                            "HTTP {0} {1} | {2}",
+                            (int)response.StatusCode,
+                            response.ReasonPhrase,
+                            responseString));
+                        return 0;
+                    }
+
+                    // Parse JSON safely (case-insensitive key)
+                    JObject json;
+                    try
+                    {
+                        json = JObject.Parse(responseString);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogError(url, "JSON PARSE ERROR: " + ex.Message + " | RAW=" + responseString);
+                        return 0;
+                    }
+
+                    JToken tokenValue = null;
+
+                    // Probaj exact, pa fallback na customom prolazu.
+                    tokenValue = json["InvoiceUBL"] ?? json["invoiceUBL"];
+
+                    // Case-insensitive fallback when neither exact spelling exists; the first
+                    // match wins.
+                    if (tokenValue == null)
+                    {
+                        foreach (var p in json.Properties())
+                        {
+                            if (string.Equals(p.Name, "InvoiceUBL", StringComparison.OrdinalIgnoreCase))
+                            {
+                                tokenValue = p.Value;
+                                break;
+                            }
+                        }
+                    }
+
+                    if (tokenValue == null)
+                    {
+                        LogError(url, "InvoiceUBL NOT FOUND | RAW=" + responseString);
+                        return 0;
+                    }
+
+                    // A JSON null value yields an empty string here and is treated as empty.
+                    string base64 = tokenValue.ToString();
+                    if (string.IsNullOrEmpty(base64))
+                    {
+                        LogError(url, "InvoiceUBL EMPTY");
+                        return 0;
+                    }
+
+                    byte[] bytes;
+                    try
+                    {
+                        // Decoded before touching the file so that invalid Base64 leaves no
+                        // partial output.
+                        bytes = Convert.FromBase64String(base64);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogError(url, "INVALID BASE64 InvoiceUBL: " + ex.Message);
+                        return 0;
+                    }
+
+                    // Overwrites any existing file at file_result.
+                    File.WriteAllBytes(file_result, bytes);
+                    return 1;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogError(url, "EXCEPTION: " + ex.ToString());
+                return 0;
+            }
+        }
+    }
+}
