@@ -10,6 +10,23 @@ if [ ${#packages[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${packages[@]}" >/dev/null
 fi
 
+# Test data made here: certificates (openssl), kept out of git in .testdata/.
+export ZALVETIA_TESTDATA="$PWD/.testdata"
+rm -rf "$ZALVETIA_TESTDATA" && mkdir -p "$ZALVETIA_TESTDATA" && cd "$ZALVETIA_TESTDATA"
+p12() { # name subject [openssl-req-options...]: a self-signed certificate as name.p12 that Mono can read
+  local name=$1 subject=$2; shift 2
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "$subject" -keyout "$name.key" -out "$name.crt" "$@" 2>/dev/null
+  openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 \
+    -inkey "$name.key" -in "$name.crt" -out "$name.p12" -passout pass:test
+}
+# The file-signing certificate goes into CurrentUser\My with its key (under Mono ~/.config/.mono),
+# which the test run resets.
+p12 sign "/CN=Test Potpis/OU=Signature/O=ZALVETIA test"
+rm -rf ~/.config/.mono/certs/My ~/.config/.mono/keypairs
+certmgr -importKey -c -p test My sign.p12 >/dev/null </dev/null
+certmgr -add -c My sign.crt >/dev/null </dev/null
+cd - >/dev/null
+
 # Backslash paths (the host passes Windows paths) resolve under Mono.
 export MONO_IOMAP=all
 
