@@ -5,10 +5,22 @@ cd "$(dirname "$0")"
 
 packages=()
 command -v mono >/dev/null || packages+=(mono-complete)
+command -v mariadbd >/dev/null || packages+=(mariadb-server)
 if [ ${#packages[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${packages[@]}" >/dev/null
 fi
+
+# MariaDB on localhost:3306 with the host's schema; the user and the password are in setupl.ini.
+service mariadb start >/dev/null
+mariadb <<'SQL'
+DROP DATABASE IF EXISTS zalvetia; CREATE DATABASE zalvetia;
+DROP DATABASE IF EXISTS zalvetia_kopija; CREATE DATABASE zalvetia_kopija;
+CREATE USER IF NOT EXISTS 'zalvetia'@'localhost' IDENTIFIED BY 'zalvetia';
+GRANT ALL ON zalvetia.* TO 'zalvetia'@'localhost';
+GRANT ALL ON zalvetia_kopija.* TO 'zalvetia'@'localhost';
+SQL
+mariadb zalvetia < 001_ZALVETIA/sql/schema.sql
 
 # Test data made here: certificates (openssl), kept out of git in .testdata/.
 export ZALVETIA_TESTDATA="$PWD/.testdata"
