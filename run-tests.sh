@@ -27,20 +27,29 @@ mariadb zalvetia < 001_ZALVETIA/sql/schema.sql
 export ZALVETIA_TESTDATA="$PWD/.testdata"
 [ -f "$ZALVETIA_TESTDATA/sshd.pid" ] && kill "$(cat "$ZALVETIA_TESTDATA/sshd.pid")" 2>/dev/null || true
 rm -rf "$ZALVETIA_TESTDATA" && mkdir -p "$ZALVETIA_TESTDATA" && cd "$ZALVETIA_TESTDATA"
-p12() { # name subject [openssl-req-options...]: a self-signed certificate as name.p12 that Mono can read
-  local name=$1 subject=$2; shift 2
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "$subject" -keyout "$name.key" -out "$name.crt" "$@" 2>/dev/null
+# A test CA that Mono trusts; certificates from it as name.crt/.key and name.p12 (password "test",
+# in the PKCS#12 form that Mono reads).
+openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ZALVETIA test CA" -keyout ca.key -out ca.crt 2>/dev/null
+issue() { # name subject [extension lines]
+  openssl req -newkey rsa:2048 -nodes -subj "$2" -keyout "$1.key" -out "$1.csr" 2>/dev/null
+  printf 'basicConstraints=CA:FALSE\n%b\n' "${3:-}" > "$1.ext"
+  openssl x509 -req -in "$1.csr" -CA ca.crt -CAkey ca.key -CAcreateserial -days 3650 -extfile "$1.ext" -out "$1.crt" 2>/dev/null
   openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 \
-    -inkey "$name.key" -in "$name.crt" -out "$name.p12" -passout pass:test
+    -inkey "$1.key" -in "$1.crt" -out "$1.p12" -passout pass:test
 }
-# The file-signing certificate goes into CurrentUser\My with its key (under Mono ~/.config/.mono),
-# which the test run resets.
-p12 sign "/CN=Test Potpis/OU=Signature/O=ZALVETIA test"
-rm -rf ~/.config/.mono/certs/My ~/.config/.mono/keypairs
-certmgr -importKey -c -p test My sign.p12 >/dev/null </dev/null
-certmgr -add -c My sign.crt >/dev/null </dev/null
+# The user's certificate goes into CurrentUser\My with its key (under Mono ~/.config/.mono, which
+# the test run resets): FileSigner signs with it (OU=Signature). Mono does not pair some keys
+# with their certificate, so a new one is made until it reports the private key.
+for _ in 1 2 3 4 5; do
+  issue user "/CN=Test Potpis/OU=Signature/O=ZALVETIA test"
+  rm -rf ~/.config/.mono/certs/My ~/.config/.mono/keypairs
+  certmgr -importKey -c -p test My user.p12 >/dev/null </dev/null
+  certmgr -add -c My user.crt >/dev/null </dev/null
+  csharp -e 'var s = new System.Security.Cryptography.X509Certificates.X509Store("My", System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
+    s.Open(0); if (!s.Certificates[0].HasPrivateKey) Environment.Exit(1);' && break
+done
 # The RSA certificate (key encipherment) that HzzoPrilozi.Pripremi encrypts for.
-p12 hzzo "/CN=HZZO test/O=ZALVETIA test" -addext "keyUsage=keyEncipherment,dataEncipherment"
+issue hzzo "/CN=HZZO test/O=ZALVETIA test" "keyUsage=keyEncipherment,dataEncipherment"
 
 # SFTP: OpenSSH on 127.0.0.1:2222 with its own host key, internal-sftp and a password user; the
 # settings JSON that the code reads pins that host key.
@@ -70,4 +79,10 @@ cd - >/dev/null
 export MONO_IOMAP=all
 
 dotnet build ZALVETIA.slnx -nologo -v q
+
+# The stand-in for the outside services (stubs/Services), stopped when this command ends.
+dotnet stubs/Services/bin/Debug/net10.0/Services.dll &
+services=$!
+trap 'kill $services 2>/dev/null || true' EXIT
+for _ in $(seq 60); do curl -s -o /dev/null http://localhost:5080/ && break; sleep 0.5; done
 dotnet test ZALVETIA.slnx --no-build -nologo

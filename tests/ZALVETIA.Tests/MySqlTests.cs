@@ -97,7 +97,7 @@ namespace ZALVETIA.Tests
         public void ProvjeriChecksThePlanAgainstTheIraTables()
         {
             var cms = new EnvelopedCms(new ContentInfo(Encoding.ASCII.GetBytes("%PDF-1.4 prilog")), new AlgorithmIdentifier(new Oid("2.16.840.1.101.3.4.1.42")));
-            cms.Encrypt(new CmsRecipient(SubjectIdentifierType.IssuerAndSerialNumber, new X509Certificate2(Db.TestData("sign.crt"))));
+            cms.Encrypt(new CmsRecipient(SubjectIdentifierType.IssuerAndSerialNumber, new X509Certificate2(Db.TestData("user.crt"))));
             string pdf = dir.File("HZ_15.pdf.p7m");
             File.WriteAllBytes(pdf, cms.Encode());
             string hash;
