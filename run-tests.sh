@@ -7,6 +7,7 @@ packages=()
 command -v mono >/dev/null || packages+=(mono-complete)
 command -v mariadbd >/dev/null || packages+=(mariadb-server)
 [ -x /usr/sbin/sshd ] || packages+=(openssh-server)
+command -v Xvfb >/dev/null || packages+=(xvfb)
 if [ ${#packages[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${packages[@]}" >/dev/null
@@ -48,6 +49,13 @@ for _ in 1 2 3 4 5; do
   csharp -e 'var s = new System.Security.Cryptography.X509Certificates.X509Store("My", System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
     s.Open(0); if (!s.Certificates[0].HasPrivateKey) Environment.Exit(1);' && break
 done
+# The stand-in services' https certificate, for the HZZO host names (which the hosts file points at
+# this machine) and localhost; Mono trusts the test CA.
+issue server "/CN=e-usluge.hzzo.hr/O=ZALVETIA test" \
+  "subjectAltName=DNS:e-usluge.hzzo.hr,DNS:hzzo-infoservisi.gov.hr,DNS:hzzo-portal-test.gov.hr,DNS:localhost\nextendedKeyUsage=serverAuth"
+grep -q 'e-usluge.hzzo.hr' /etc/hosts || echo '127.0.0.1 e-usluge.hzzo.hr hzzo-infoservisi.gov.hr hzzo-portal-test.gov.hr' >> /etc/hosts
+rm -rf ~/.config/.mono/new-certs ~/.config/.mono/certs/Trust
+cert-sync --quiet --user ca.crt
 # The RSA certificate (key encipherment) that HzzoPrilozi.Pripremi encrypts for.
 issue hzzo "/CN=HZZO test/O=ZALVETIA test" "keyUsage=keyEncipherment,dataEncipherment"
 
@@ -75,6 +83,12 @@ printf '{"Host":"localhost","Port":2222,"User":"zsftp","Password":"zsftp-test","
   "$bits" "$fingerprint" > sftp.json
 cd - >/dev/null
 
+# An X display for the Windows Forms progress window.
+Xvfb :99 -nolisten tcp >/dev/null 2>&1 &
+xvfb=$! services=
+trap 'kill $services $xvfb 2>/dev/null || true' EXIT
+export DISPLAY=:99
+
 # Backslash paths (the host passes Windows paths) resolve under Mono.
 export MONO_IOMAP=all
 
@@ -83,6 +97,5 @@ dotnet build ZALVETIA.slnx -nologo -v q
 # The stand-in for the outside services (stubs/Services), stopped when this command ends.
 dotnet stubs/Services/bin/Debug/net10.0/Services.dll &
 services=$!
-trap 'kill $services 2>/dev/null || true' EXIT
 for _ in $(seq 60); do curl -s -o /dev/null http://localhost:5080/ && break; sleep 0.5; done
 dotnet test ZALVETIA.slnx --no-build -nologo
