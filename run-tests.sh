@@ -26,7 +26,10 @@ mariadb zalvetia < 001_ZALVETIA/sql/schema.sql
 
 # Test data made here: certificates (openssl), kept out of git in .testdata/.
 export ZALVETIA_TESTDATA="$PWD/.testdata"
-[ -f "$ZALVETIA_TESTDATA/sshd.pid" ] && kill "$(cat "$ZALVETIA_TESTDATA/sshd.pid")" 2>/dev/null || true
+# What an earlier run may have left running.
+pkill -f 'sshd -f .*/.testdata/sshd_config' || true
+pkill -f 'stubs/Services/bin/.*/Services.dll' || true
+pkill -f 'Xvfb :99' || true
 rm -rf "$ZALVETIA_TESTDATA" && mkdir -p "$ZALVETIA_TESTDATA" && cd "$ZALVETIA_TESTDATA"
 # A test CA that Mono trusts; certificates from it as name.crt/.key and name.p12 (password "test",
 # in the PKCS#12 form that Mono reads).
@@ -84,10 +87,12 @@ printf '{"Host":"localhost","Port":2222,"User":"zsftp","Password":"zsftp-test","
 cd - >/dev/null
 
 # An X display for the Windows Forms progress window.
+rm -f /tmp/.X99-lock /tmp/.X11-unix/X99
 Xvfb :99 -nolisten tcp >/dev/null 2>&1 &
 xvfb=$! services=
 trap 'kill $services $xvfb 2>/dev/null || true' EXIT
 export DISPLAY=:99
+for _ in $(seq 20); do [ -S /tmp/.X11-unix/X99 ] && break; sleep 0.5; done
 
 # Backslash paths (the host passes Windows paths) resolve under Mono.
 export MONO_IOMAP=all
