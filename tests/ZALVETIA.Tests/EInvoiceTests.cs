@@ -21,8 +21,6 @@ namespace ZALVETIA.Tests
             return token;
         }
 
-        private static string Log() { return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mysql_log.txt")); }
-
         private JObject Send(string token, string company, string xml)
         {
             string file = dir.File(Guid.NewGuid().ToString("N") + ".xml", xml), reply = file + ".json";
@@ -36,7 +34,7 @@ namespace ZALVETIA.Tests
             Assert.NotEmpty(Token());
             Assert.Equal(0, DohvatTokena.DohvatiToken("http://localhost:5080/token", "zalvetia", "kriva", out string token));
             Assert.Equal("", token);
-            Assert.Contains("HTTP 400 Bad Request | {\"error\":\"invalid_grant\"", Log());
+            Assert.Contains("HTTP 400 Bad Request | {\"error\":\"invalid_grant\"", Db.Log("mysql_log.txt"));
         }
 
         [Fact]
@@ -58,7 +56,7 @@ namespace ZALVETIA.Tests
             Assert.Equal(1, DohvatIzlaznogRacunaUBLa.DohvatiIzlazniRacunUBLa(Api + "outgoing/ubl", token, "m-3", guid, ubl));
             Assert.Equal(Encoding.UTF8.GetBytes(xml), File.ReadAllBytes(ubl));
             Assert.Equal(0, DohvatIzlaznogRacunaUBLa.DohvatiIzlazniRacunUBLa(Api + "outgoing/ubl", token, "m-3", Guid.NewGuid().ToString(), ubl));
-            Assert.Contains("HTTP 404 Not Found | {\"Message\":\"Document not found", Log());
+            Assert.Contains("HTTP 404 Not Found | {\"Message\":\"Document not found", Db.Log("mysql_log.txt"));
 
             JObject refused = Send(token, Seller, "<Order/>");
             Assert.StartsWith("The document is not a UBL invoice", (string)refused["Message"]);
@@ -99,7 +97,7 @@ namespace ZALVETIA.Tests
             Assert.Equal(0, DohvatUlaznogRacunaUBLa.DohvatiUlazniRacunUBLa(Api + "incoming/document", "los", "m", "g", file));
             Assert.Equal(0, DohvatIzlaznogRacunaUBLa.DohvatiIzlazniRacunUBLa(Api + "outgoing/ubl", "los", "m", "g", file));
             Assert.False(File.Exists(file));
-            Assert.Contains("[" + Api + "participant]  HTTP 401 Unauthorized", Log());
+            Assert.Contains("[" + Api + "participant]  HTTP 401 Unauthorized", Db.Log("mysql_log.txt"));
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace ZALVETIA.Tests
             Assert.Equal(0, MySqlDll.MySqlExecBin("SELECT * FROM nema_tablice", "localhost", 3306, "zalvetia", "zalvetia", "zalvetia", out rows, out fields, 0, out greska));
             Assert.StartsWith("MySqlExecBin: ", greska);
             Assert.Contains("nema_tablice", greska);
-            Assert.Contains(greska, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mysql_log.txt")));
+            Assert.Contains(greska, Db.Log("mysql_log.txt"));
         }
 
         [Fact]
@@ -115,7 +115,7 @@ namespace ZALVETIA.Tests
             Db.Exec("UPDATE ira SET iznos = 99");
             Assert.Equal(1, HzzoPrilozi.Provjeri(Db.Owner, "zalvetia.ira", "zalvetia.fakture", "zalvetia.irapdf", Plan(pdf, new string('0', 64)), results));
             Assert.Equal("7\tOSIG-č\t0\tHZ\t15\t2026\tJIR-1\r\n", File.ReadAllText(results, Cp1250));
-            string log = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "spec.log"));
+            string log = Db.Log("spec.log");
             Assert.Contains("hzzo_upis_ira | idp=7 | osiguranje=OSIG-č | IRA iznos/porez nisu uskladeni; Lokalni prilog nije uskladen", log);
 
             Assert.Equal(0, HzzoPrilozi.Provjeri(Db.Owner, "zalvetia.ira", "zalvetia.fakture", "zalvetia.irapdf", Plan(pdf, hash, "NEPOZNAT"), results));

@@ -17,8 +17,6 @@ namespace ZALVETIA.Tests
 
         public SftpTests(TempDir dir) { this.dir = dir; }
 
-        private static string SftpLog() { return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sftp.log")); }
-
         private static string Sha(byte[] data) { using (var s = SHA256.Create()) return BitConverter.ToString(s.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
 
         [Fact]
@@ -36,19 +34,19 @@ namespace ZALVETIA.Tests
             File.WriteAllText(a, "%PDF-1.4 promijenjen");
             Assert.Equal(-8, SftpUpload.Kopiraj(a, Home + "/upload", json));
             Assert.Equal("%PDF-1.4 prvi", File.ReadAllText(Home + "/upload/" + Path.GetFileName(a)));
-            Assert.Contains("faza=provjera postojece datoteke | datoteka=1/1 | rezultat=-8", SftpLog());
+            Assert.Contains("faza=provjera postojece datoteke | datoteka=1/1 | rezultat=-8", Db.Log("sftp.log"));
 
             string wrongKey = dir.File("krivi.json");
             string settings = File.ReadAllText(json);
             int at = settings.IndexOf("SHA256:") + 7;
             File.WriteAllText(wrongKey, settings.Substring(0, at) + new string('A', 43) + settings.Substring(at + 43));
             Assert.Equal(-4, SftpUpload.Kopiraj(b, Home + "/upload", wrongKey));
-            Assert.Contains("faza=SFTP spajanje | rezultat=-4", SftpLog());
+            Assert.Contains("faza=SFTP spajanje | rezultat=-4", Db.Log("sftp.log"));
 
             Assert.Equal(-3, SftpUpload.Kopiraj(dir.File("nema.pdf"), Home + "/upload", json));
-            Assert.Contains("faza=parametri | datoteka=1/1 | rezultat=-3", SftpLog());
+            Assert.Contains("faza=parametri | datoteka=1/1 | rezultat=-3", Db.Log("sftp.log"));
             Assert.Equal(-1, SftpUpload.Kopiraj(b, "upload", json));
-            Assert.Contains("faza=parametri | rezultat=-1 | Failure: Udaljeni folder mora biti apsolutna", SftpLog());
+            Assert.Contains("faza=parametri | rezultat=-1 | Failure: Udaljeni folder mora biti apsolutna", Db.Log("sftp.log"));
         }
 
         private const string Spec = "001_Rn_1234567890123456.A01";
@@ -95,7 +93,7 @@ namespace ZALVETIA.Tests
             {
                 Assert.Equal(0, Pripremi(idp, destination, manifest));
                 Assert.False(File.Exists(manifest));
-                Assert.Contains(stage, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "spec.log")));
+                Assert.Contains(stage, Db.Log("spec.log"));
             }
         }
     }

@@ -71,7 +71,7 @@ namespace ZALVETIA.Tests
 
             string missing = dir.File("nema.xml");
             Assert.Equal(0, FileSigner.SignFile(missing));
-            Assert.Contains("Ulazni file ne postoji: " + missing, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mysql_log.txt")));
+            Assert.Contains("Ulazni file ne postoji: " + missing, Db.Log("mysql_log.txt"));
         }
     }
 }
