@@ -67,20 +67,17 @@ namespace ZALVETIA
 
                     using (HttpRequestMessage request = new HttpRequestMessage(method, requestUri))
                     {
+                        if (method == HttpMethod.Post)
+                        {
+                            string mediaType = string.IsNullOrWhiteSpace(contentType) ? "application/json" : contentType.Trim();
+                            request.Content = new StringContent(data ?? string.Empty, Encoding.UTF8, mediaType);
+                        }
+
                         string headerError;
                         if (AddHeaders(request, headers, out headerError) != 1)
                         {
                             greska = headerError;
                             return -1;
-                        }
-
-                        // Body is set before headers are added further down? No: AddHeaders runs
-                        // first, so Content is still null there and content headers cannot be
-                        // added.
-                        if (method == HttpMethod.Post)
-                        {
-                            string mediaType = string.IsNullOrWhiteSpace(contentType) ? "application/json" : contentType.Trim();
-                            request.Content = new StringContent(data ?? string.Empty, Encoding.UTF8, mediaType);
                         }
 
                         HttpResponseMessage response;

@@ -108,6 +108,8 @@ namespace ZALVETIA.Tests
                 "Authorization: Bearer " + token + "|Accept: application/json", 10, file, out string greska));
             Assert.Equal("", greska);
             Assert.Contains("\"isPublished\":true", File.ReadAllText(file));
+            Assert.Equal(200, Http.Post(Api + "participant", "messageId=h&scheme=9934&Identifier=12345678901", "application/x-www-form-urlencoded",
+                "Authorization: Bearer " + token + "|Content-Language: hr", 10, file, out greska));
 
             Assert.Equal(401, Http.Post(Api + "participant", "scheme=9934", "application/x-www-form-urlencoded", "", 10, file, out greska));
             Assert.Equal(404, Http.Post(Api + "outgoing/ubl", "Guid=nema", "application/x-www-form-urlencoded", "Authorization: Bearer " + token, 10, file, out greska));
