@@ -1,6 +1,6 @@
 // Stand-in for iTextSharp 5's iTextSharp.text.pdf names that iTextCW calls, handed on to
 // iTextSharp.LGPLv2.Core. The signature appearance adds what that library lacks: the iTextSharp 5
-// rendering modes and the reason and location captions.
+// rendering modes, the reason and location captions and the signature creator in /Prop_Build.
 extern alias LGPL;
 using System.IO;
 using iTextSharp.text;
@@ -123,7 +123,7 @@ namespace iTextSharp.text.pdf
         public RenderingMode SignatureRenderingMode { get; set; }
         public string LocationCaption { get; set; } = "Location: ";
         public string ReasonCaption { get; set; } = "Reason: ";
-        public string SignatureCreator { get { return Inner.SignatureCreator; } set { Inner.SignatureCreator = value; } }
+        public string SignatureCreator { get; set; }
         public string Contact { get { return Inner.Contact; } set { Inner.Contact = value; } }
         public string Location { get { return Inner.Location; } set { Inner.Location = value; } }
         public string Reason { get { return Inner.Reason; } set { Inner.Reason = value; } }
@@ -141,6 +141,9 @@ namespace iTextSharp.text.pdf
         /// </summary>
         internal void PrepareAppearance(string signerName)
         {
+            // iTextSharp 5 leaves out Acrobat's old status layers (the "?" and "Signature Not Verified").
+            Inner.Acro6Layers = true;
+            if (SignatureCreator != null) Inner.SignatureEvent = new CreatorEvent(SignatureCreator);
             string text = "Digitally signed by " + signerName + "\nDate: " + Inner.SignDate.ToString("yyyy.MM.dd HH:mm:ss zzz");
             if (!string.IsNullOrEmpty(Reason)) text += "\n" + ReasonCaption + Reason;
             if (!string.IsNullOrEmpty(Location)) text += "\n" + LocationCaption + Location;
@@ -158,10 +161,29 @@ namespace iTextSharp.text.pdf
                     Inner.Render = LP.PdfSignatureAppearance.SignatureRender.Description;
                     Inner.Layer2Text = "";
                     Inner.Image = SignatureGraphic?.Inner;
+                    // Scaled to fit the box with its proportions kept, centred.
+                    Inner.ImageScale = -1;
                     break;
                 default:
                     Inner.Render = LP.PdfSignatureAppearance.SignatureRender.Description;
                     break;
+            }
+        }
+
+        /// <summary>Names the signature creator in the signature dictionary as /Prop_Build /App /Name, as iTextSharp 5 does.</summary>
+        private sealed class CreatorEvent : LP.PdfSignatureAppearance.ISignatureEvent
+        {
+            private readonly string creator;
+
+            public CreatorEvent(string creator) { this.creator = creator; }
+
+            public void GetSignatureDictionary(LP.PdfDictionary sig)
+            {
+                var app = new LP.PdfDictionary();
+                app.Put(LP.PdfName.Name, new LP.PdfName(creator));
+                var build = new LP.PdfDictionary();
+                build.Put(new LP.PdfName("App"), app);
+                sig.Put(new LP.PdfName("Prop_Build"), build);
             }
         }
     }

@@ -33,6 +33,7 @@ namespace iTextSharp.text
 
         private Image(L.Image inner) { Inner = inner; }
 
-        public static Image GetInstance(string filename) { return new Image(L.Image.GetInstance(filename)); }
+        /// <summary>A file name is resolved against the current folder, as iTextSharp 5 does.</summary>
+        public static Image GetInstance(string filename) { return new Image(L.Image.GetInstance(System.IO.Path.GetFullPath(filename))); }
     }
 }

@@ -130,6 +130,8 @@ namespace iTextCW.Tests
                 Assert.True(pkcs7.Verify());
                 Assert.Contains("CN=Test Potpis", pkcs7.SigningCertificate.SubjectDN.ToString());
                 Assert.Equal("SHA256", pkcs7.GetHashAlgorithm().Replace("-", ""));
+                var build = fields.GetSignatureDictionary(names[0]).GetAsDict(new LP.PdfName("Prop_Build"));
+                Assert.Equal(new LP.PdfName("iTextCW test"), build.GetAsDict(new LP.PdfName("App")).GetAsName(LP.PdfName.Name));
                 if (visible)
                 {
                     Assert.Equal("Potpis1", names[0]);
@@ -139,6 +141,8 @@ namespace iTextCW.Tests
                             appearance.Append(Encoding.ASCII.GetString(LP.PdfReader.GetStreamBytes(stream)));
                     Assert.Contains("(Razlog: Odobreno)", appearance.ToString());
                     Assert.Contains("(Mjesto: Zagreb)", appearance.ToString());
+                    Assert.DoesNotContain("% DSUnknown", appearance.ToString());
+                    Assert.DoesNotContain("Signature Not Verified", appearance.ToString());
                 }
                 reader.Close();
             }
