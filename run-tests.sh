@@ -26,11 +26,12 @@ mariadb zalvetia < 001_ZALVETIA/sql/schema.sql
 
 # Test data made here: certificates (openssl), kept out of git in .testdata/.
 export ZALVETIA_TESTDATA="$PWD/.testdata"
-# What an earlier run may have left running.
-pkill -f 'sshd -f .*/.testdata/sshd_config' || true
-pkill -f 'stubs/Services/bin/.*/Services.dll' || true
-pkill -f 'Xvfb :99' || true
+# What this command starts records its process id in .testdata/*.pid and is ended by that id when
+# the command ends; at its start, what an earlier run of this checkout left running.
+stop() { for f in "$ZALVETIA_TESTDATA"/*.pid; do [ -f "$f" ] && kill "$(cat "$f")" 2>/dev/null || true; done; }
+stop
 rm -rf "$ZALVETIA_TESTDATA" && mkdir -p "$ZALVETIA_TESTDATA" && cd "$ZALVETIA_TESTDATA"
+trap stop EXIT
 # A test CA that Mono trusts; certificates from it as name.crt/.key and name.p12 (password "test",
 # in the PKCS#12 form that Mono reads).
 openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ZALVETIA test CA" -keyout ca.key -out ca.crt 2>/dev/null
@@ -87,10 +88,8 @@ printf '{"Host":"localhost","Port":2222,"User":"zsftp","Password":"zsftp-test","
 cd - >/dev/null
 
 # An X display for the Windows Forms progress window.
-rm -f /tmp/.X99-lock /tmp/.X11-unix/X99
 Xvfb :99 -nolisten tcp >/dev/null 2>&1 &
-xvfb=$! services=
-trap 'kill $services $xvfb 2>/dev/null || true' EXIT
+echo $! > "$ZALVETIA_TESTDATA/xvfb.pid"
 export DISPLAY=:99
 for _ in $(seq 20); do [ -S /tmp/.X11-unix/X99 ] && break; sleep 0.5; done
 
@@ -101,6 +100,6 @@ dotnet build ZALVETIA.slnx -nologo -v q
 
 # The stand-in for the outside services (stubs/Services), stopped when this command ends.
 dotnet stubs/Services/bin/Debug/net10.0/Services.dll &
-services=$!
+echo $! > "$ZALVETIA_TESTDATA/services.pid"
 for _ in $(seq 60); do curl -s -o /dev/null http://localhost:5080/ && break; sleep 0.5; done
 dotnet test ZALVETIA.slnx --no-build -nologo
