@@ -57,6 +57,10 @@ done
 # this machine) and localhost; Mono trusts the test CA.
 issue server "/CN=e-usluge.hzzo.hr/O=ZALVETIA test" \
   "subjectAltName=DNS:e-usluge.hzzo.hr,DNS:hzzo-infoservisi.gov.hr,DNS:hzzo-portal-test.gov.hr,DNS:localhost\nextendedKeyUsage=serverAuth"
+# MariaDB offers TLS with that certificate, for the clients that ask for it.
+install -d -o mysql -m 700 /etc/mysql/zalvetia-tls && install -o mysql -m 600 server.crt server.key /etc/mysql/zalvetia-tls/
+printf '[mariadbd]\nssl_cert=/etc/mysql/zalvetia-tls/server.crt\nssl_key=/etc/mysql/zalvetia-tls/server.key\n' > /etc/mysql/mariadb.conf.d/99-zalvetia-tls.cnf
+service mariadb restart >/dev/null
 grep -q 'e-usluge.hzzo.hr' /etc/hosts || echo '127.0.0.1 e-usluge.hzzo.hr hzzo-infoservisi.gov.hr hzzo-portal-test.gov.hr' >> /etc/hosts
 rm -rf ~/.config/.mono/new-certs ~/.config/.mono/certs/Trust
 cert-sync --quiet --user ca.crt

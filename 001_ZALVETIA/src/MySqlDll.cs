@@ -43,11 +43,13 @@ namespace ZALVETIA
 
             try
             {
-                // MySQL connection string s portom + CharSet=cp1250
+                // MySQL connection string s portom + CharSet=cp1250, TLS kad ga server nudi;
+                // lozinku upisuje builder, pa ';' ili '=' u njoj ne kvare string
                 string cs =
-                    $"Server={server};Port={port};Database={database};Uid={user};Pwd={pass};" +
-                    $"SslMode=none;AllowPublicKeyRetrieval=true;AllowUserVariables=true;" +
+                    $"Server={server};Port={port};Database={database};Uid={user};" +
+                    $"SslMode=Preferred;AllowUserVariables=true;" +
                     $"CharSet=cp1250;TreatTinyAsBoolean=false;DefaultCommandTimeout=600;";
+                cs = new MySqlConnectionStringBuilder(cs) { Password = pass }.ConnectionString;
                 conn = new MySqlConnection(cs);
                 conn.Open();
 
@@ -82,7 +84,7 @@ namespace ZALVETIA
                 if (!reader.Read())
                 {
                     CloseReader();
-                    return 0;                       // 0 → nema više redova
+                    return 0;                       // 0 → nema više redova, -1 → greška
                 }
 
                 if (vrstaRezultata == 0)            // fiksni blokovi 255 B
@@ -138,7 +140,7 @@ namespace ZALVETIA
             {
                 LogError(conn?.DataSource ?? "?", "MySqlCopyData: " + ex.ToString());
                 CloseReader();
-                return 0;
+                return -1;
             }
         }
 
@@ -187,12 +189,14 @@ namespace ZALVETIA
             try
             {
                 // SOURCE i DEST connection stringovi
-                string srcCs = $"Server={src_host};Port={src_port};Database={src_db};Uid={src_user};Pwd={src_pass};" +
-                               $"SslMode=none;AllowPublicKeyRetrieval=true;AllowUserVariables=true;" +
+                string srcCs = $"Server={src_host};Port={src_port};Database={src_db};Uid={src_user};" +
+                               $"SslMode=Preferred;AllowUserVariables=true;" +
                                $"CharSet=cp1250;TreatTinyAsBoolean=false;DefaultCommandTimeout=600;";
-                string dstCs = $"Server={dst_host};Port={dst_port};Database={dst_db};Uid={dst_user};Pwd={dst_pass};" +
-                               $"SslMode=none;AllowPublicKeyRetrieval=true;AllowUserVariables=true;" +
+                string dstCs = $"Server={dst_host};Port={dst_port};Database={dst_db};Uid={dst_user};" +
+                               $"SslMode=Preferred;AllowUserVariables=true;" +
                                $"CharSet=cp1250;TreatTinyAsBoolean=false;DefaultCommandTimeout=600;";
+                srcCs = new MySqlConnectionStringBuilder(srcCs) { Password = src_pass }.ConnectionString;
+                dstCs = new MySqlConnectionStringBuilder(dstCs) { Password = dst_pass }.ConnectionString;
 
                 // razdvoji schema i tablicu
                 SplitTableName(src_table, out string srcSchema, out string srcTable);
@@ -213,7 +217,7 @@ namespace ZALVETIA
                     if (cols.Count == 0)
                         throw new Exception($"Nema zajedničkih polja između tablica ({src_db}.{srcTable} → {dst_db}.{dstTable}).");
 
-                    string sql = $"SELECT {string.Join(",", cols)} FROM {src_db}.{srcTable}";
+                    string sql = $"SELECT {string.Join(",", cols.Select(QuoteName))} FROM {QuoteName(src_db)}.{QuoteName(srcTable)}";
                     if (!string.IsNullOrWhiteSpace(whereClause))
                         sql += " WHERE " + whereClause;
 
@@ -238,7 +242,7 @@ namespace ZALVETIA
 
                             if (sb.Length > 0 && currentSize + rowSize > buffer)
                             {
-                                ExecInsert(dstConn, tx, dst_db + "." + dstTable, cols, sb);
+                                ExecInsert(dstConn, tx, QuoteName(dst_db) + "." + QuoteName(dstTable), cols, sb);
                                 sb.Clear();
                                 currentSize = 0;
                             }
@@ -259,7 +263,7 @@ namespace ZALVETIA
                         }
 
                         if (sb.Length > 0)
-                            ExecInsert(dstConn, tx, dst_db + "." + dstTable, cols, sb);
+                            ExecInsert(dstConn, tx, QuoteName(dst_db) + "." + QuoteName(dstTable), cols, sb);
 
                         tx.Commit();
                     }
@@ -309,6 +313,12 @@ namespace ZALVETIA
                     return "'" + dt.ToString("yyyy-MM-dd HH:mm:ss") + "'";
                 case bool b:
                     return b ? "1" : "0";
+                case byte[] bytes:
+                    return "X'" + BitConverter.ToString(bytes).Replace("-", "") + "'";
+                case TimeSpan t:
+                    return "'" + (t < TimeSpan.Zero ? "-" : "") + t.ToString(@"d\ hh\:mm\:ss\.ffffff") + "'";
+                case Guid g:
+                    return "'" + g + "'";
                 default:
                     return Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
             }
@@ -317,7 +327,7 @@ namespace ZALVETIA
         private static void ExecInsert(MySqlConnection conn, MySqlTransaction tx,
                                        string table, List<string> cols, StringBuilder values)
         {
-            string sql = $"INSERT INTO {table} ({string.Join(",", cols)}) VALUES {values.ToString()}";
+            string sql = $"INSERT INTO {table} ({string.Join(",", cols.Select(QuoteName))}) VALUES {values.ToString()}";
             try
             {
                 using (var cmd = new MySqlCommand(sql, conn))
@@ -337,10 +347,15 @@ namespace ZALVETIA
         {
             try
             {
-                File.AppendAllText("mysql_log.txt",
+                File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mysql_log.txt"),
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text + Environment.NewLine);
             }
             catch { }
+        }
+
+        private static string QuoteName(string name)
+        {
+            return "`" + name.Replace("`", "``") + "`";
         }
 
         private static void SplitTableName(string fullName, out string schema, out string table)

@@ -57,6 +57,16 @@ namespace ZALVETIA.Tests
             MySqlDll.MySqlReset();
             Assert.Empty(Fetch(100));
 
+            // TLS when the server offers it; a row that cannot be read is an error, not the end.
+            Assert.Equal(1, MySqlDll.MySqlExecBin("SHOW SESSION STATUS LIKE 'Ssl_version'", "localhost", 3306, "zalvetia", "zalvetia", "zalvetia", out rows, out fields, 1, out greska));
+            Assert.StartsWith("Ssl_version\x1E\x1ETLS", Cp1250.GetString(Fetch(100)));
+            Db.Exec("DROP TABLE IF EXISTS t_datum; CREATE TABLE t_datum (id INT, datum DATETIME); INSERT INTO t_datum VALUES (1, '2026-01-31'), (2, '0000-00-00');");
+            Assert.Equal(1, MySqlDll.MySqlExecBin("SELECT id, datum FROM t_datum ORDER BY id", "localhost", 3306, "zalvetia", "zalvetia", "zalvetia", out rows, out fields, 1, out greska));
+            Assert.NotEmpty(Fetch(100));
+            IntPtr rest = Marshal.AllocHGlobal(100);
+            try { Assert.Equal(-1, MySqlDll.MySqlCopyData(rest, 100)); }
+            finally { Marshal.FreeHGlobal(rest); }
+
             Assert.Equal(0, MySqlDll.MySqlExecBin("SELECT * FROM nema_tablice", "localhost", 3306, "zalvetia", "zalvetia", "zalvetia", out rows, out fields, 0, out greska));
             Assert.StartsWith("MySqlExecBin: ", greska);
             Assert.Contains("nema_tablice", greska);
@@ -66,15 +76,16 @@ namespace ZALVETIA.Tests
         [Fact]
         public void CopyTableBetweenServersCopiesCommonColumnsInBatches()
         {
-            Db.Exec("DROP TABLE IF EXISTS izvor; CREATE TABLE izvor (id INT, naziv VARCHAR(50), samo_izvor INT, iznos DECIMAL(10,2));" +
-                "INSERT INTO izvor VALUES (1, 'O''Brien \\\\ d.o.o.', 9, 1.50), (2, NULL, 9, NULL), (3, 'treći', 9, 3.00), (4, 'preskoči', 9, 4.00);");
-            Db.Exec("DROP TABLE IF EXISTS odrediste; CREATE TABLE odrediste (iznos DECIMAL(10,2), id INT, naziv VARCHAR(50), samo_odrediste INT DEFAULT 7);", "zalvetia_kopija");
+            Db.Exec("DROP TABLE IF EXISTS izvor; CREATE TABLE izvor (id INT, naziv VARCHAR(50), samo_izvor INT, iznos DECIMAL(10,2), podaci BLOB, trajanje TIME(1), oznaka CHAR(36));" +
+                "INSERT INTO izvor VALUES (1, 'O''Brien \\\\ d.o.o.', 9, 1.50, X'00275C', '-26:30:15.5', '1b0f5a43-7c9e-4d0b-9c51-0a6f3e1d2a11'), (2, NULL, 9, NULL, NULL, NULL, NULL)," +
+                " (3, 'treći', 9, 3.00, '', '08:00', NULL), (4, 'preskoči', 9, 4.00, NULL, NULL, NULL);");
+            Db.Exec("DROP TABLE IF EXISTS odrediste; CREATE TABLE odrediste (iznos DECIMAL(10,2), id INT, naziv VARCHAR(50), samo_odrediste INT DEFAULT 7, podaci BLOB, trajanje TIME(1), oznaka CHAR(36));", "zalvetia_kopija");
             var error = new StringBuilder();
 
             Assert.Equal(0, MySqlDll.cs_mysql_copy_table_diff_server("zalvetia.izvor", "localhost", 3306, "zalvetia", "zalvetia", "zalvetia",
                 "zalvetia_kopija.odrediste", "localhost", 3306, "zalvetia", "zalvetia", "zalvetia", "id < 4", 8, error));
-            Assert.Equal("1|O'Brien \\ d.o.o.|1.50|7;2|NULL|NULL|7;3|treći|3.00|7",
-                Db.Scalar("SELECT GROUP_CONCAT(CONCAT_WS('|', id, IFNULL(naziv, 'NULL'), IFNULL(iznos, 'NULL'), samo_odrediste) ORDER BY id SEPARATOR ';') FROM odrediste", "zalvetia_kopija"));
+            Assert.Equal("1|O'Brien \\ d.o.o.|1.50|7|00275C|-26:30:15.5|1b0f5a43-7c9e-4d0b-9c51-0a6f3e1d2a11;2|NULL|NULL|7|NULL|NULL|NULL;3|treći|3.00|7||08:00:00.0|NULL",
+                Db.Scalar("SELECT GROUP_CONCAT(CONCAT_WS('|', id, IFNULL(naziv, 'NULL'), IFNULL(iznos, 'NULL'), samo_odrediste, IFNULL(HEX(podaci), 'NULL'), IFNULL(trajanje, 'NULL'), IFNULL(oznaka, 'NULL')) ORDER BY id SEPARATOR ';') FROM odrediste", "zalvetia_kopija"));
 
             Db.Exec("DROP TABLE IF EXISTS drugacija; CREATE TABLE drugacija (x INT);", "zalvetia_kopija");
             Assert.Equal(-1, MySqlDll.cs_mysql_copy_table_diff_server("zalvetia.izvor", "localhost", 3306, "zalvetia", "zalvetia", "zalvetia",
