@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace ZALVETIA
@@ -38,12 +39,12 @@ namespace ZALVETIA
 
             try
             {
-                // Credentials are not URL encoded, so a password containing '&', '+' or '='
-                // reaches the server altered.
+                // Credentials are URL encoded, so a password containing '&', '+', '=' or '%'
+                // reaches the server unaltered.
                 string postData =
                     "grant_type=password" +
-                    "&username=" + username +
-                    "&password=" + password;
+                    "&username=" + Uri.EscapeDataString(username) +
+                    "&password=" + Uri.EscapeDataString(password);
 
                 using (HttpClient httpClient = new HttpClient())
                 using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url.Trim()))
@@ -75,11 +76,13 @@ namespace ZALVETIA
                         return 0;
                     }
 
-                    // Minimalni bez-JSON extract
-                    int idx = responseString.IndexOf(
-                        "\"access_token\":\"",
-                        StringComparison.OrdinalIgnoreCase
+                    // Minimalni bez-JSON extract; JSON smije imati razmake oko dvotočke
+                    Match marker = Regex.Match(
+                        responseString,
+                        "\"access_token\"\\s*:\\s*\"",
+                        RegexOptions.IgnoreCase
                     );
+                    int idx = marker.Success ? marker.Index : -1;
 
                     if (idx < 0)
                     {
@@ -90,9 +93,8 @@ namespace ZALVETIA
                         return 0;
                     }
 
-                    // Moves idx past the 16-character marker to the first character of the token
-                    // value.
-                    idx += "\"access_token\":\"".Length;
+                    // Moves idx past the marker to the first character of the token value.
+                    idx += marker.Length;
                     // The value ends at the next quote; an escaped quote inside the token would
                     // cut it short.
                     int end = responseString.IndexOf('"', idx);

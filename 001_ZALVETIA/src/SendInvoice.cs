@@ -22,7 +22,7 @@ namespace ZALVETIA
         /// <param name="ublDocumentType">Tip UBL dokumenta</param>
         /// <param name="messageId">Message ID od servisa</param>
         /// <param name="url">URL HUB API endpoint-a</param>
-        /// <param name="outputPath">Putanja gdje se upisuje rezultat (POST odgovor ili greška)</param>
+        /// <param name="outputPath">Putanja gdje se upisuje POST odgovor; odbijeno slanje vraća grešku s odgovorom servera</param>
         public static string Send(string xmlFile, string token, string companyGuid,
                                   string ublDocumentType, string messageId, string url,
                                   string outputPath)
@@ -79,7 +79,11 @@ namespace ZALVETIA
                     HttpCompletionOption.ResponseContentRead
                 );
 
-                return await response.Content.ReadAsStringAsync();
+                string body = await response.Content.ReadAsStringAsync();
+                if (!response.IsSuccessStatusCode)
+                    throw new HttpRequestException("HTTP " + (int)response.StatusCode + " " + response.ReasonPhrase + " | " + body);
+
+                return body;
             }
         }
 

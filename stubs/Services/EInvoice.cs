@@ -30,7 +30,7 @@ static class EInvoice
                 return Results.Json(new { error = "invalid_grant", error_description = "The user name or password is incorrect." }, statusCode: 400);
             string token = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).TrimEnd('=').Replace('+', '-').Replace('/', '_');
             Tokens[token] = true;
-            return Results.Json(new { access_token = token, token_type = "bearer", expires_in = 3600 });
+            return Results.Json(new { access_token = token, token_type = "bearer", expires_in = 3600 }, new JsonSerializerOptions { WriteIndented = true });
         });
 
         var api = app.MapGroup("/api").AddEndpointFilter(async (context, next) =>

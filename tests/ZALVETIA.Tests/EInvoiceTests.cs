@@ -15,9 +15,10 @@ namespace ZALVETIA.Tests
 
         public EInvoiceTests(TempDir dir) { this.dir = dir; }
 
+        // The account's password holds '&', '+', '=' and '%'; the stand-in answers in indented JSON.
         private static string Token()
         {
-            Assert.Equal(1, DohvatTokena.DohvatiToken("http://localhost:5080/token", "zalvetia", "lozinka-test", out string token));
+            Assert.Equal(1, DohvatTokena.DohvatiToken("http://localhost:5080/token", "zalvetia", "lozinka&test+1=%", out string token));
             return token;
         }
 
@@ -58,8 +59,10 @@ namespace ZALVETIA.Tests
             Assert.Equal(0, DohvatIzlaznogRacunaUBLa.DohvatiIzlazniRacunUBLa(Api + "outgoing/ubl", token, "m-3", Guid.NewGuid().ToString(), ubl));
             Assert.Contains("HTTP 404 Not Found | {\"Message\":\"Document not found", Db.Log("mysql_log.txt"));
 
-            JObject refused = Send(token, Seller, "<Order/>");
-            Assert.StartsWith("The document is not a UBL invoice", (string)refused["Message"]);
+            string order = dir.File("narudzba.xml", "<Order/>");
+            Assert.StartsWith("Greška: HTTP 400 Bad Request | {\"Message\":\"The document is not a UBL invoice",
+                SendInvoice.Send(order, token, Seller, "Invoice", "m-1", Api + "send", order + ".json"));
+            Assert.False(File.Exists(order + ".json"));
         }
 
         [Fact]
