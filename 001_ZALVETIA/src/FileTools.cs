@@ -500,7 +500,8 @@ namespace ZALVETIA
                 long size = fi.Length;
                 file_size = (int)Math.Min(size, int.MaxValue);
 
-                // Disk allocation
+                // Disk allocation; without the disk's cluster size it stays the file size
+                file_size_on_disk = file_size;
                 try
                 {
                     uint sectorsPerCluster, bytesPerSector, f1, f2;

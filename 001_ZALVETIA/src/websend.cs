@@ -54,13 +54,13 @@ namespace ZALVETIA
                 // PAYLOAD: read as-is, encode as UTF-8
                 string xmlPayload = File.ReadAllText(file_za_slanje, Encoding.UTF8);
 
-                // CERT: učitavamo certifikat iz P12/PFX fajla
-                var cert = new X509Certificate2(
+                // CERT: učitavamo certifikat iz P12/PFX fajla; ključ se ne trajno sprema i oslobađa
+                // se s certifikatom na kraju poziva
+                using var cert = new X509Certificate2(
                     certifikat,
                     cert_pass,
                     X509KeyStorageFlags.MachineKeySet |
-                    X509KeyStorageFlags.Exportable |
-                    X509KeyStorageFlags.PersistKeySet
+                    X509KeyStorageFlags.Exportable
                 );
 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(fullUrl);
