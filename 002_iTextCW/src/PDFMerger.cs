@@ -40,10 +40,11 @@ namespace iTextCW
         {
             Document document = new Document();
             PdfCopy copy;
+            FileStream output;
 
             try
             {
-                copy = new PdfCopy(document, new FileStream(outFile, FileMode.Create));
+                copy = new PdfCopy(document, output = new FileStream(outFile, FileMode.Create));
             }
             catch(Exception ex)
             {
@@ -57,7 +58,19 @@ namespace iTextCW
             {
                 OutputDebugString(string.Format("[ITextCW.MergePDF] Merging file {0}", fileArray[i]));
 
-                PdfReader reader = new PdfReader(fileArray[i]);
+                PdfReader reader;
+                try
+                {
+                    reader = new PdfReader(fileArray[i]);
+                }
+                catch(Exception ex)
+                {
+                    // An input that is not a readable PDF leaves no partial output behind.
+                    OutputDebugString(string.Format("[ITextCW.MergePDF] Read input {0} failed: {1}", fileArray[i], ex));
+                    output.Close();
+                    File.Delete(outFile);
+                    return false;
+                }
                 int pages = reader.NumberOfPages;
                 OutputDebugString(string.Format("[ITextCW.MergePDF] total pages {0}", pages));
                 for (int j = 1; j <= pages; j++)
@@ -121,10 +134,11 @@ namespace iTextCW
 			Document doc = new Document();
 
             PdfCopy copy;
+            FileStream output;
 
             try
             {
-                copy = new PdfCopy(doc, new FileStream(outFile, FileMode.Create));
+                copy = new PdfCopy(doc, output = new FileStream(outFile, FileMode.Create));
             }
             catch(Exception ex)
             {
@@ -134,7 +148,19 @@ namespace iTextCW
 			
 			doc.Open();
 
-			PdfReader reader = new PdfReader(inFile);
+			PdfReader reader;
+            try
+            {
+                reader = new PdfReader(inFile);
+            }
+            catch(Exception ex)
+            {
+                // An input that is not a readable PDF leaves no partial output behind.
+                OutputDebugString(string.Format("[ITextCW.RotatePDF] Read input {0} failed: {1}", inFile, ex));
+                output.Close();
+                File.Delete(outFile);
+                return false;
+            }
 			
 			int totalPages = reader.NumberOfPages;
 			OutputDebugString(string.Format("[ITextCW.RotatePDF] total pages {0}", totalPages));

@@ -39,6 +39,8 @@ namespace iTextCW
             string outputPDF = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(outputPDFPtr);
             string certFile = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(certFilePtr);
             string certPassword = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(certPasswordPtr);
+			PdfReader reader = null;
+			FileStream output = null;
 
 			try
 			{
@@ -46,8 +48,8 @@ namespace iTextCW
 				// differ from inputPDF. When append is true, existing signatures are kept by
 				// adding an incremental revision.
 				PdfSignatureAppearance sa =
-					PdfStamper.CreateSignature(new PdfReader(inputPDF),
-					new FileStream(outputPDF, FileMode.Create, FileAccess.Write),
+					PdfStamper.CreateSignature(reader = new PdfReader(inputPDF),
+					output = new FileStream(outputPDF, FileMode.Create, FileAccess.Write),
 																 '\0', null,
 																 append).SignatureAppearance;
 
@@ -94,14 +96,24 @@ namespace iTextCW
 			catch (Exception ex)
 			{
 				OutputDebugString(string.Format("[ITextCW.Sign] {0}", ex.Message));
+				// A failed signing leaves no broken output file and no open input behind.
+				reader?.Close();
+				if (output != null)
+				{
+					output.Close();
+					File.Delete(outputPDF);
+				}
 
 				// Pass exception message
 				byte[] ansiBytes = Encoding.Default.GetBytes(ex.Message);
-				// At most strSize bytes are copied and no terminator is written, so the native
-				// caller must zero the buffer beforehand. With a 64-byte buffer and a 100-byte
-				// message, only the first 64 bytes arrive.
-				var len = ansiBytes.Length > strSize ? strSize : ansiBytes.Length;
-				Marshal.Copy(ansiBytes, 0, errmsg, len);
+				// At most strSize - 1 bytes are copied, followed by a terminator. With a 64-byte
+				// buffer and a 100-byte message, the first 63 bytes arrive.
+				var len = ansiBytes.Length >= strSize ? strSize - 1 : ansiBytes.Length;
+				if (len >= 0)
+				{
+					Marshal.Copy(ansiBytes, 0, errmsg, len);
+					Marshal.WriteByte(errmsg, len, 0);
+				}
 
 				return false;
 			}

@@ -72,6 +72,10 @@ namespace iTextCW.Tests
             string missing = Path.Combine(dir, "nema.pdf"), output2 = Path.Combine(dir, "spojeno2.pdf");
             Assert.False(Merge(output2, a, missing));
             Assert.False(File.Exists(output2));
+
+            File.WriteAllText(missing, "nije PDF");
+            Assert.False(Merge(output2, a, missing));
+            Assert.False(File.Exists(output2));
         }
 
         [Fact]
@@ -90,11 +94,14 @@ namespace iTextCW.Tests
                 Assert.Equal(new[] { 90, 0, 0 }, Rotations(needed));
 
                 Assert.False(PDFMerger.RotatePDF(Ansi(Path.Combine(dir, "nema.pdf")), allPtr, 90));
+                File.WriteAllText(Path.Combine(dir, "nije.pdf"), "nije PDF");
+                Assert.False(PDFMerger.RotatePDF(Ansi(Path.Combine(dir, "nije.pdf")), allPtr, 90));
+                Assert.False(File.Exists(all));
             }
             finally { Marshal.FreeHGlobal(inPtr); Marshal.FreeHGlobal(allPtr); Marshal.FreeHGlobal(neededPtr); }
         }
 
-        private static bool Sign(string input, string output, string password, bool visible, out string error)
+        private static bool Sign(string input, string output, string password, bool visible, out string error, int errorSize = 255)
         {
             var group = new _PdfSigAppearanceGrp
             {
@@ -106,8 +113,8 @@ namespace iTextCW.Tests
             IntPtr inPtr = Ansi(input), outPtr = Ansi(output), certPtr = Ansi(p12), passPtr = Ansi(password), err = Marshal.AllocHGlobal(256);
             try
             {
-                Marshal.Copy(new byte[256], 0, err, 256);
-                bool ok = PDFSigner.Sign(inPtr, outPtr, certPtr, passPtr, ref group, false, err, 255);
+                Marshal.Copy(Enumerable.Repeat((byte)'x', 255).Concat(new byte[1]).ToArray(), 0, err, 256);
+                bool ok = PDFSigner.Sign(inPtr, outPtr, certPtr, passPtr, ref group, false, err, errorSize);
                 error = Marshal.PtrToStringAnsi(err);
                 return ok;
             }
@@ -147,8 +154,8 @@ namespace iTextCW.Tests
                 reader.Close();
             }
 
-            Assert.False(Sign(input, Path.Combine(dir, "krivo.pdf"), "kriva", true, out string message));
-            Assert.False(string.IsNullOrEmpty(message));
+            Assert.False(Sign(input, Path.Combine(dir, "krivo.pdf"), "kriva", true, out string message, 8));
+            Assert.Equal(7, message.Length);
         }
     }
 }
