@@ -82,9 +82,8 @@ namespace ZALVETIA
                         "\"access_token\"\\s*:\\s*\"",
                         RegexOptions.IgnoreCase
                     );
-                    int idx = marker.Success ? marker.Index : -1;
 
-                    if (idx < 0)
+                    if (!marker.Success)
                     {
                         // Only the length is logged so the token response itself is not written to
                         // the log.
@@ -93,8 +92,8 @@ namespace ZALVETIA
                         return 0;
                     }
 
-                    // Moves idx past the marker to the first character of the token value.
-                    idx += marker.Length;
+                    // idx is the first character of the token value, just past the marker.
+                    int idx = marker.Index + marker.Length;
                     // The value ends at the next quote; an escaped quote inside the token would
                     // cut it short.
                     int end = responseString.IndexOf('"', idx);
