@@ -22,7 +22,7 @@ CREATE USER IF NOT EXISTS 'zalvetia'@'localhost' IDENTIFIED BY 'zalvetia';
 GRANT ALL ON zalvetia.* TO 'zalvetia'@'localhost';
 GRANT ALL ON zalvetia_kopija.* TO 'zalvetia'@'localhost';
 SQL
-mariadb zalvetia < 001_ZALVETIA/sql/schema.sql
+mariadb zalvetia < ZALVETIA/sql/schema.sql
 
 # Test data made here: certificates (openssl), kept out of git in .testdata/.
 export ZALVETIA_TESTDATA="$PWD/.testdata"
