@@ -84,9 +84,9 @@ namespace ZALVETIA
                         // Parse failures are caught separately to log the raw body alongside the
                         // message.
                         var json = JObject.Parse(responseString);
-                        var token1 = json["isPublished"];
+                        var isPublished = json["isPublished"];
 
-                        if (token1 == null)
+                        if (isPublished == null)
                         {
                             LogError(url, "isPublished NOT FOUND | RAW=" + responseString);
                             return "0";
@@ -94,7 +94,7 @@ namespace ZALVETIA
 
                         // ToString on a JSON string token returns its text without quotes; objects
                         // or arrays would come back as JSON.
-                        return token1.ToString();
+                        return isPublished.ToString();
                     }
                     catch (Exception ex)
                     {

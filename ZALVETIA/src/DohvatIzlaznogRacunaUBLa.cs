@@ -39,7 +39,7 @@ namespace ZALVETIA
             try
             {
                 // Field values are appended without URL encoding.
-                string postData1 =
+                string postData =
                     "MessageId=" + messageId +
                     "&Guid=" + guid;
 
@@ -49,7 +49,7 @@ namespace ZALVETIA
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-                    request.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(postData1));
+                    request.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(postData));
                     request.Content.Headers.ContentType =
                         new MediaTypeHeaderValue("application/x-www-form-urlencoded");
 
@@ -83,33 +83,32 @@ namespace ZALVETIA
                         return 0;
                     }
 
-                    JToken tokenValue = null;
                     // JObject lookups are case-sensitive, so the two usual spellings are tried
                     // first.
-                    tokenValue = json["sendingInvoiceUBL"] ?? json["SendingInvoiceUBL"];
+                    JToken ublValue = json["sendingInvoiceUBL"] ?? json["SendingInvoiceUBL"];
 
                     // Falls back to a case-insensitive scan, taking the first property whose name
                     // matches in any case.
-                    if (tokenValue == null)
+                    if (ublValue == null)
                     {
                         foreach (var p in json.Properties())
                         {
                             if (string.Equals(p.Name, "sendingInvoiceUBL", StringComparison.OrdinalIgnoreCase))
                             {
-                                tokenValue = p.Value;
+                                ublValue = p.Value;
                                 break;
                             }
                         }
                     }
 
-                    if (tokenValue == null)
+                    if (ublValue == null)
                     {
                         LogError(url, "sendingInvoiceUBL NOT FOUND | RAW=" + responseString);
                         return 0;
                     }
 
                     // A JSON null value yields an empty string here and is treated as empty.
-                    string base64 = tokenValue.ToString();
+                    string base64 = ublValue.ToString();
                     if (string.IsNullOrEmpty(base64))
                     {
                         LogError(url, "sendingInvoiceUBL EMPTY");

@@ -89,31 +89,30 @@ namespace ZALVETIA
                     try
                     {
                         JObject json = JObject.Parse(responseString);
-                        JToken value1 = null;
                         // Exact spellings first, then a case-insensitive scan, because JObject
                         // indexing is case-sensitive.
-                        value1 = json["NumberOfRecords"] ?? json["numberOfRecords"];
+                        JToken numberOfRecords = json["NumberOfRecords"] ?? json["numberOfRecords"];
 
-                        if (value1 == null)
+                        if (numberOfRecords == null)
                         {
                             foreach (var p in json.Properties())
                             {
                                 if (string.Equals(p.Name, "NumberOfRecords", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    value1 = p.Value;
+                                    numberOfRecords = p.Value;
                                     break;
                                 }
                             }
                         }
 
-                        if (value1 == null)
+                        if (numberOfRecords == null)
                         {
                             LogError(url, "NumberOfRecords NOT FOUND (any case) | RAW=" + responseString);
                             return "Error";
                         }
 
                         // Numeric tokens render as plain digits, e.g. 42 becomes "42".
-                        return value1.ToString();
+                        return numberOfRecords.ToString();
                     }
                     catch (Exception ex)
                     {

@@ -39,7 +39,7 @@ namespace ZALVETIA
             try
             {
                 // Values are appended without URL encoding.
-                string postData1 =
+                string postData =
                     "MessageId=" + messageId +
                     "&Guid=" + guid;
 
@@ -49,7 +49,7 @@ namespace ZALVETIA
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-                    request.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(postData1));
+                    request.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(postData));
                     request.Content.Headers.ContentType =
                         new MediaTypeHeaderValue("application/x-www-form-urlencoded");
 
@@ -83,33 +83,31 @@ namespace ZALVETIA
                         return 0;
                     }
 
-                    JToken tokenValue = null;
-
                     // Probaj exact, pa fallback na customom prolazu.
-                    tokenValue = json["InvoiceUBL"] ?? json["invoiceUBL"];
+                    JToken ublValue = json["InvoiceUBL"] ?? json["invoiceUBL"];
 
                     // Case-insensitive fallback when neither exact spelling exists; the first
                     // match wins.
-                    if (tokenValue == null)
+                    if (ublValue == null)
                     {
                         foreach (var p in json.Properties())
                         {
                             if (string.Equals(p.Name, "InvoiceUBL", StringComparison.OrdinalIgnoreCase))
                             {
-                                tokenValue = p.Value;
+                                ublValue = p.Value;
                                 break;
                             }
                         }
                     }
 
-                    if (tokenValue == null)
+                    if (ublValue == null)
                     {
                         LogError(url, "InvoiceUBL NOT FOUND | RAW=" + responseString);
                         return 0;
                     }
 
                     // A JSON null value yields an empty string here and is treated as empty.
-                    string base64 = tokenValue.ToString();
+                    string base64 = ublValue.ToString();
                     if (string.IsNullOrEmpty(base64))
                     {
                         LogError(url, "InvoiceUBL EMPTY");

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -144,10 +143,7 @@ namespace ZALVETIA
                                 return -4;
                             }
 
-                            HttpStatusCode statusCode = response.StatusCode;
-                            greska = string.Empty;
-
-                            return (int)statusCode;
+                            return (int)response.StatusCode;
                         }
                     }
                 }

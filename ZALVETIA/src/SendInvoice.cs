@@ -58,11 +58,11 @@ namespace ZALVETIA
                                                       string messageId, string url)
         {
             string postData =
-                "UblDocumentType=" + U(ublDocumentType) +
-                "&Base64EncodedUbl=" + U(base64) +
-                "&CompanyGuid=" + U(companyGuid) +
-                "&IsDraft=" + U("false") +
-                "&messageId=" + U(messageId);
+                "UblDocumentType=" + UrlEncode(ublDocumentType) +
+                "&Base64EncodedUbl=" + UrlEncode(base64) +
+                "&CompanyGuid=" + UrlEncode(companyGuid) +
+                "&IsDraft=" + UrlEncode("false") +
+                "&messageId=" + UrlEncode(messageId);
 
             using (HttpClient client = new HttpClient())
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url.Trim()))
@@ -87,7 +87,7 @@ namespace ZALVETIA
             }
         }
 
-        internal static string U(string input)
+        internal static string UrlEncode(string input)
         {
             if (string.IsNullOrEmpty(input))
                 return "";
