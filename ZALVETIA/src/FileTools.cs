@@ -92,7 +92,7 @@ namespace ZALVETIA
 
                 return 1;
             }
-            catch (System.IO.IOException ex)
+            catch (IOException ex)
             {
                 LogError("FileTools.Move", "I/O Error: " + ex.Message);
                 return 0;
@@ -504,10 +504,10 @@ namespace ZALVETIA
                 file_size_on_disk = file_size;
                 try
                 {
-                    uint sectorsPerCluster, bytesPerSector, f1, f2;
+                    uint sectorsPerCluster, bytesPerSector, numberOfFreeClusters, totalNumberOfClusters;
                     string root = Path.GetPathRoot(fi.FullName);
 
-                    if (GetDiskFreeSpace(root, out sectorsPerCluster, out bytesPerSector, out f1, out f2))
+                    if (GetDiskFreeSpace(root, out sectorsPerCluster, out bytesPerSector, out numberOfFreeClusters, out totalNumberOfClusters))
                     {
                         long clusterSize = (long)sectorsPerCluster * bytesPerSector;
 

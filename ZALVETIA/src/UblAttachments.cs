@@ -108,7 +108,7 @@ namespace ZALVETIA
                 {
                     string logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mysql_log.txt");
                     string timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                    File.AppendAllText(logPath, timestamp + " [localhost] UblAttachments.Insert: " + (ex == null ? null : ex.ToString()) + Environment.NewLine, Encoding.UTF8);
+                    File.AppendAllText(logPath, timestamp + " [localhost] UblAttachments.Insert: " + ex + Environment.NewLine, Encoding.UTF8);
                 }
                 catch { }
                 return 0;
