@@ -139,30 +139,30 @@ namespace ZALVETIA
                 // day is requested from both operations.
                 DateTime switchDate = new DateTime(2026, 10, 16);
 
-                // Despite its name, this holds the total interval count for both phases. It is the
-                // denominator for every progress update and for MarkCompleted, so it must be
-                // computed with the same splitting the loops use.
-                int oldProviderIntervals = 0;
+                // The interval count for both phases is the denominator for every progress update
+                // and for MarkCompleted, so it must be computed with the same splitting the loops
+                // use.
+                int totalIntervals = 0;
 
-                // This must clip the range exactly as the first loop does at line 162. Otherwise
-                // the progress total and the real request count drift apart.
+                // This must clip the range exactly as the first loop below does. Otherwise the
+                // progress total and the real request count drift apart.
                 if (odDatum < switchDate)
                 {
                     DateTime oldTo = doDatum < switchDate
                         ? doDatum
                         : switchDate.AddDays(-1);
 
-                    oldProviderIntervals += CountIntervals(odDatum, oldTo);
+                    totalIntervals += CountIntervals(odDatum, oldTo);
                 }
 
-                // This must clip the range exactly as the second loop does at line 210.
+                // This must clip the range exactly as the second loop below does.
                 if (doDatum >= switchDate)
                 {
                     DateTime newFrom = odDatum > switchDate
                         ? odDatum
                         : switchDate;
 
-                    oldProviderIntervals += CountIntervals(newFrom, doDatum);
+                    totalIntervals += CountIntervals(newFrom, doDatum);
                 }
 
                 using (FinProgressWindow progressWindow = new FinProgressWindow())
@@ -207,7 +207,7 @@ namespace ZALVETIA
                                 currentFrom,
                                 currentTo,
                                 completed,
-                                oldProviderIntervals);
+                                totalIntervals);
 
                             LogError("HZZO_FIN4", "GetSpecificationForInvoiceRecap " + dateReceivedFrom + " - " + dateReceivedTo);
 
@@ -258,7 +258,7 @@ namespace ZALVETIA
                                 currentFrom,
                                 currentTo,
                                 completed,
-                                oldProviderIntervals);
+                                totalIntervals);
 
                             LogError("HZZO_FIN4", "GetEinvoiceStatuses " + dateReceivedFrom + " - " + dateReceivedTo);
 
@@ -282,7 +282,7 @@ namespace ZALVETIA
                         }
                     }
 
-                    progressWindow.MarkCompleted(oldProviderIntervals);
+                    progressWindow.MarkCompleted(totalIntervals);
                 }
 
                 return 1;
@@ -555,7 +555,7 @@ namespace ZALVETIA
 
                     string attachmentsText = BuildAttachmentsText(invoice);
 
-                    // Value order must match the column list passed to BulkInsert at line 544,
+                    // Value order must match the column list passed to BulkInsert below,
                     // position by position. Str quotes and escapes text. Num turns anything that
                     // does not parse into 0, so a missing amount is stored as zero, not NULL.
                     string rowSql =
@@ -632,7 +632,7 @@ namespace ZALVETIA
                     if (errorsText.Length > 60000)
                         errorsText = errorsText.Substring(0, 60000);
 
-                    // Value order must match the column list at line 603.
+                    // Value order must match the column list passed to BulkInsert below.
                     string rowSql =
                         "(" +
                             Str(Get(status, "BT1")) + "," +
@@ -786,17 +786,17 @@ namespace ZALVETIA
                     // This opens a modal selection dialog, so it must run on a thread that can
                     // show UI. The user's choice, not the card reader, decides which certificate
                     // from the personal store is used.
-                    X509Certificate2Collection filtered =
+                    X509Certificate2Collection selected =
                         X509Certificate2UI.SelectFromCollection(
                             store.Certificates,
                             "Odabir certifikata",
                             "Odaberite certifikat sa smart kartice za HZZO FIN",
                             X509SelectionFlag.SingleSelection);
 
-                    if (filtered == null || filtered.Count == 0)
+                    if (selected == null || selected.Count == 0)
                         return null;
 
-                    _cachedCert = filtered[0];
+                    _cachedCert = selected[0];
                     return _cachedCert;
                 }
                 finally
