@@ -273,7 +273,7 @@ namespace ZALVETIA
                 if (plan.Any(x => x[0] != "R" && x[0] != "F" && x[0] != "P")) throw new FormatException("Nepoznat redak plana.");
                 if (plan.Any(x => (x[0] == "F" && x.Length != 12) || (x[0] == "P" && x.Length != 4))) throw new FormatException("Neispravan plan stavki/priloga.");
                 if (headers.Select(x => x[4]).Distinct().Count() != headers.Count || headers.Select(x => x[3]).Distinct().Count() != headers.Count) throw new FormatException("Ponovljen JIR/identitet u planu.");
-                ILookup<string, string[]> fak = plan.Where(x => x[0] == "F").ToLookup(x => x[1]), pri = plan.Where(x => x[0] == "P").ToLookup(x => x[1]);
+                ILookup<string, string[]> planItems = plan.Where(x => x[0] == "F").ToLookup(x => x[1]), planAttachments = plan.Where(x => x[0] == "P").ToLookup(x => x[1]);
                 StringBuilder results = new StringBuilder(); Dictionary<string, string> hashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 using (MySqlConnection c = Connect(owner))
                 {
@@ -289,30 +289,28 @@ namespace ZALVETIA
                         cm.CommandText = "SELECT jir,oznaka,brojracuna,godina,broj,fis_pproces,neoporezivo,osnovica_5,porez_5,osnovica13,porez13,poreznaosnovicap,porezpod,ukupno,sifrapartnera,poreznibroj,iznos,porez,nadnevak,nadnevakisporuke,hzzo_broj_racuna_ozo FROM " + iraT + " WHERE jir IN (" + string.Join(",", jp) + ")";
                         using (MySqlDataReader r = cm.ExecuteReader()) while (r.Read()) { object[] k = new object[r.FieldCount]; r.GetValues(k); ira.Add(k); }
                      }
-                     foreach (bool album in new bool[] { false, true })
+                     foreach (bool pdfPass in new bool[] { false, true })
                      using (MySqlCommand cm = new MySqlCommand("", c))
                      {
                         List<string> parts = new List<string>();
                         // The first pass matches line items by book, number and year; the second
                         // matches attachments by label and number only, because the irapdf query
                         // carries no year.
-                        for (int j = 0; j < part.Count; j++) { cm.Parameters.AddWithValue("@b" + j, part[j][5]); cm.Parameters.AddWithValue("@n" + j, MoneyText(part[j][6])); cm.Parameters.AddWithValue("@y" + j, MoneyText(part[j][7])); parts.Add("(" + (album ? "oznaka" : "knjiga") + "=@b" + j + " AND brojracuna=@n" + j + (album ? "" : " AND godina=@y" + j) + ")"); }
-                        cm.CommandText = album ? "SELECT oznaka,brojracuna,pdffile FROM " + pdfT : "SELECT knjiga,brojracuna,godina,artikl,kolicina,iznos,porez,ukupno,neoporezivo,pdv_kategorija,pdv_stopa,pdv_oslobodjenje,kod_kpd,kod_iso,partner,jmj,cijena,cijenabp,iznosbp,mpc,porezposto FROM " + fakturaT;
+                        for (int j = 0; j < part.Count; j++) { cm.Parameters.AddWithValue("@b" + j, part[j][5]); cm.Parameters.AddWithValue("@n" + j, MoneyText(part[j][6])); cm.Parameters.AddWithValue("@y" + j, MoneyText(part[j][7])); parts.Add("(" + (pdfPass ? "oznaka" : "knjiga") + "=@b" + j + " AND brojracuna=@n" + j + (pdfPass ? "" : " AND godina=@y" + j) + ")"); }
+                        cm.CommandText = pdfPass ? "SELECT oznaka,brojracuna,pdffile FROM " + pdfT : "SELECT knjiga,brojracuna,godina,artikl,kolicina,iznos,porez,ukupno,neoporezivo,pdv_kategorija,pdv_stopa,pdv_oslobodjenje,kod_kpd,kod_iso,partner,jmj,cijena,cijenabp,iznosbp,mpc,porezposto FROM " + fakturaT;
                         cm.CommandText += " WHERE " + string.Join(" OR ", parts);
-                        using (MySqlDataReader r = cm.ExecuteReader()) while (r.Read()) { object[] k = new object[r.FieldCount]; r.GetValues(k); (album ? prilozi : fakture).Add(k); }
+                        using (MySqlDataReader r = cm.ExecuteReader()) while (r.Read()) { object[] k = new object[r.FieldCount]; r.GetValues(k); (pdfPass ? prilozi : fakture).Add(k); }
                      }
                      foreach (string[] exp in part)
                      {
                         bool ok = true; List<string> reason = new List<string>();
-                     {
-
-                        List<object[]> row = ira.Where(x => Txt(x[0]) == exp[4]).ToList();
-                        List<string[]> af = fak[exp[3]].ToList();
-                        List<object[]> af2 = fakture.Where(x => Txt(x[0]) == exp[5] && Num(x[1]) == MoneyText(exp[6]) && Num(x[2]) == MoneyText(exp[7])).ToList();
-                        if (row.Count != 1) { ok = false; reason.Add("IRA nema tocno jedno zaglavlje"); }
+                        List<object[]> iraRows = ira.Where(x => Txt(x[0]) == exp[4]).ToList();
+                        List<string[]> items = planItems[exp[3]].ToList();
+                        List<object[]> itemRows = fakture.Where(x => Txt(x[0]) == exp[5] && Num(x[1]) == MoneyText(exp[6]) && Num(x[2]) == MoneyText(exp[7])).ToList();
+                        if (iraRows.Count != 1) { ok = false; reason.Add("IRA nema tocno jedno zaglavlje"); }
                         else
                         {
-                            object[] z = row[0];
+                            object[] z = iraRows[0];
                             if (Txt(z[1]) != exp[5] || Num(z[2]) != MoneyText(exp[6]) || Num(z[3]) != MoneyText(exp[7]) || Txt(z[4]) != exp[8] || Txt(z[5]) != exp[9] || Num(z[14]) != MoneyText(exp[18]) || Txt(z[15]) != exp[19] || Num(z[18]) != MoneyText(exp[20]) || Num(z[19]) != MoneyText(exp[21])) { ok = false; reason.Add("IRA identitet/partner/datum nije uskladen"); }
                             if (Txt(z[20]) != exp[22].Trim()) { ok = false; reason.Add("IRA hzzo_broj_racuna_ozo nije uskladen s izvornim OZO brojem"); }
                             // The eight database columns neoporezivo through porezpod map in order
@@ -326,10 +324,10 @@ namespace ZALVETIA
                             decimal taxHeader = MoneyText(exp[12]) + MoneyText(exp[14]) + MoneyText(exp[16]);
                             if (Num(z[16]) != dueHeader || Num(z[17]) != taxHeader) { ok = false; reason.Add("IRA iznos/porez nisu uskladeni"); }
                         }
-                        if (af2.Count != af.Count) { ok = false; reason.Add("Broj stavki fakture nije uskladen"); }
-                        foreach (string[] item in af)
+                        if (itemRows.Count != items.Count) { ok = false; reason.Add("Broj stavki fakture nije uskladen"); }
+                        foreach (string[] item in items)
                         {
-                            List<object[]> rowsItem = af2.Where(x => Txt(x[3]) == item[2]).ToList();
+                            List<object[]> rowsItem = itemRows.Where(x => Txt(x[3]) == item[2]).ToList();
                             if (rowsItem.Count != 1) { ok = false; reason.Add("Nedostajuca ili ponovljena kategorija stavke"); }
                             else
                             {
@@ -364,20 +362,20 @@ namespace ZALVETIA
                                 if (!decimal.TryParse(Txt(z[10]).Replace(',', '.'), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out parsedPdv) || parsedPdv != expectedPerc) { ok = false; reason.Add("Fakture " + item[2] + ": pdv_stopa ne odgovara artiklu"); }
                             }
                         }
-                        List<string[]> afay = pri[exp[3]].ToList();
+                        List<string[]> attachments = planAttachments[exp[3]].ToList();
                         bool miz = exp[23] == "MIZ";
-                        if (miz && afay.Count != 0) { ok = false; reason.Add("MIZ racun ne smije imati priloge u planu"); }
+                        if (miz && attachments.Count != 0) { ok = false; reason.Add("MIZ racun ne smije imati priloge u planu"); }
                         // A non-MIZ header whose field 9 ends in ",1,0" or ",1,1" is treated as
                         // CUS and must have no attachments; every other non-MIZ header must have
                         // at least one.
-                        bool cus = !miz && System.Text.RegularExpressions.Regex.IsMatch(exp[9], @",1,[01]$");
-                        if (!miz && !cus && afay.Count == 0) { ok = false; reason.Add("Nema priloga u planu"); }
-                        if (cus && afay.Count != 0) { ok = false; reason.Add("CUS racun ne smije imati priloge u planu"); }
+                        bool cus = !miz && Regex.IsMatch(exp[9], @",1,[01]$");
+                        if (!miz && !cus && attachments.Count == 0) { ok = false; reason.Add("Nema priloga u planu"); }
+                        if (cus && attachments.Count != 0) { ok = false; reason.Add("CUS racun ne smije imati priloge u planu"); }
                         // Counts irapdf rows matched by label and invoice number only, with no
                         // year, so it must equal the number of plan attachment rows for this
                         // identity.
-                        if (prilozi.Count(x => Txt(x[0]) == exp[5] && Num(x[1]) == MoneyText(exp[6])) != afay.Count) { ok = false; reason.Add("Broj irapdf priloga nije uskladen"); }
-                        foreach (string[] item in afay)
+                        if (prilozi.Count(x => Txt(x[0]) == exp[5] && Num(x[1]) == MoneyText(exp[6])) != attachments.Count) { ok = false; reason.Add("Broj irapdf priloga nije uskladen"); }
+                        foreach (string[] item in attachments)
                         {
                             if (prilozi.Count(x => Txt(x[0]) == exp[5] && Num(x[1]) == MoneyText(exp[6]) && Txt(x[2]) == item[2]) != 1) { ok = false; reason.Add("Nedostajuca/ponovljena irapdf veza"); }
                             // Hashes are cached by local path, so a file listed under several
@@ -386,7 +384,6 @@ namespace ZALVETIA
                             string hash; if (!hashes.TryGetValue(item[2], out hash)) { try { byte[] b = File.ReadAllBytes(item[2]); VerifyCms(b); hash = Hash(b); } catch { hash = ""; } hashes[item[2]] = hash; }
                             if (hash != item[3]) { ok = false; reason.Add("Lokalni prilog nije uskladen"); }
                         }
-                     }
                         results.Append(exp[1]).Append('\t').Append(exp[2]).Append('\t').Append(ok ? "1" : "0").Append('\t').Append(exp[5]).Append('\t').Append(exp[6]).Append('\t').Append(exp[7]).Append('\t').Append(exp[4]).Append("\r\n");
                         if (!ok) ZapisLog("idp=" + exp[1] + " | osiguranje=" + exp[2] + " | " + string.Join("; ", reason.Distinct()));
                      }
