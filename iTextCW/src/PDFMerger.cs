@@ -18,22 +18,22 @@ namespace iTextCW
         [return: MarshalAs(UnmanagedType.I1)]
         public static bool MergePDF(IntPtr inFilesPtr, int count, int stringSize, IntPtr outFilePtr)
         {
-            string[] array = new string[count];
+            string[] inFiles = new string[count];
             for (int i = 0; i < count; i++)
             {
                 IntPtr fPtr = IntPtr.Add(inFilesPtr, stringSize * i);
-                array[i] = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(fPtr);
+                inFiles[i] = Marshal.PtrToStringAnsi(fPtr);
                 // Every input is checked for existence before the output file is created, so a
                 // missing file leaves no partial output behind.
-                if (!File.Exists(array[i]))
+                if (!File.Exists(inFiles[i]))
                 {
-                    OutputDebugString(string.Format("[ITextCW.MergePDF] File {0} not found.", array[i]));
+                    OutputDebugString(string.Format("[ITextCW.MergePDF] File {0} not found.", inFiles[i]));
                     return false;
                 }
             }
 
-            string outFile = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(outFilePtr);
-            return MergePDF(array, outFile);
+            string outFile = Marshal.PtrToStringAnsi(outFilePtr);
+            return MergePDF(inFiles, outFile);
         }
 
         static bool MergePDF(string[] fileArray, string outFile)
@@ -111,16 +111,16 @@ namespace iTextCW
         [return: MarshalAs(UnmanagedType.I1)]
         public static bool RotatePDF(IntPtr inFilePtr, IntPtr outFilePtr, int rotation)
         {
-            string inFile = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(inFilePtr);
-            string outFile = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(outFilePtr);
+            string inFile = Marshal.PtrToStringAnsi(inFilePtr);
+            string outFile = Marshal.PtrToStringAnsi(outFilePtr);
             return RotatePDF(inFile, outFile, rotation, true, false);
         }
 
         [return: MarshalAs(UnmanagedType.I1)]
         public static bool RotatePDFIfNeeded(IntPtr inFilePtr, IntPtr outFilePtr, int rotation, [MarshalAs(UnmanagedType.I1)]bool preferredOrientationIsPortrait)
         {
-            string inFile = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(inFilePtr);
-            string outFile = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(outFilePtr);
+            string inFile = Marshal.PtrToStringAnsi(inFilePtr);
+            string outFile = Marshal.PtrToStringAnsi(outFilePtr);
             return RotatePDF(inFile, outFile, rotation, false, preferredOrientationIsPortrait);
         }
 

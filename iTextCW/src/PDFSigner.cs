@@ -35,10 +35,10 @@ namespace iTextCW
                                          IntPtr errmsg,
                                       int strSize)
 		{
-            string inputPDF = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(inputPDFPtr);
-            string outputPDF = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(outputPDFPtr);
-            string certFile = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(certFilePtr);
-            string certPassword = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(certPasswordPtr);
+            string inputPDF = Marshal.PtrToStringAnsi(inputPDFPtr);
+            string outputPDF = Marshal.PtrToStringAnsi(outputPDFPtr);
+            string certFile = Marshal.PtrToStringAnsi(certFilePtr);
+            string certPassword = Marshal.PtrToStringAnsi(certPasswordPtr);
 			PdfReader reader = null;
 			FileStream output = null;
 
