@@ -173,9 +173,9 @@ namespace ZALVETIA
                     // A certificate without a key usage extension is accepted; one that has it
                     // must allow key encipherment.
                     if (ku != null && (ku.KeyUsages & X509KeyUsageFlags.KeyEncipherment) == 0) throw new CryptographicException("Certifikat ne dopusta kriptiranje kljuca.");
-                    string[] hk = sftp.HostKey.Trim().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries); int bits;
-                    if (hk.Length != 3 || !int.TryParse(hk[1], out bits) || bits <= 0) throw new FormatException("HostKey mora biti: algoritam broj_bitova SHA256_base64.");
-                    string expected = hk[2].StartsWith("SHA256:", StringComparison.Ordinal) ? hk[2].Substring(7) : hk[2];
+                    string[] hostKeyParts = sftp.HostKey.Trim().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries); int bits;
+                    if (hostKeyParts.Length != 3 || !int.TryParse(hostKeyParts[1], out bits) || bits <= 0) throw new FormatException("HostKey mora biti: algoritam broj_bitova SHA256_base64.");
+                    string expected = hostKeyParts[2].StartsWith("SHA256:", StringComparison.Ordinal) ? hostKeyParts[2].Substring(7) : hostKeyParts[2];
                     expected = expected.TrimEnd('=');
                     byte[] expectedHash;
                     // The configured fingerprint has its padding stripped and then restored to a
@@ -188,15 +188,15 @@ namespace ZALVETIA
                     {
                         client.ConnectionInfo.Timeout = TimeSpan.FromMinutes(10); client.OperationTimeout = TimeSpan.FromMinutes(10); client.KeepAliveInterval = TimeSpan.FromSeconds(30);
                         bool rejectedHostKey = false;
-                        if (!client.ConnectionInfo.HostKeyAlgorithms.ContainsKey(hk[0])) throw new NotSupportedException("Nepodrzan algoritam kljuca: " + hk[0]);
+                        if (!client.ConnectionInfo.HostKeyAlgorithms.ContainsKey(hostKeyParts[0])) throw new NotSupportedException("Nepodrzan algoritam kljuca: " + hostKeyParts[0]);
                         // Every other host key algorithm is removed so the server can only present
                         // the configured type; the fingerprint check in the handler also requires
                         // that name.
-                        foreach (string name in client.ConnectionInfo.HostKeyAlgorithms.Keys.ToArray()) if (name != hk[0]) client.ConnectionInfo.HostKeyAlgorithms.Remove(name);
+                        foreach (string name in client.ConnectionInfo.HostKeyAlgorithms.Keys.ToArray()) if (name != hostKeyParts[0]) client.ConnectionInfo.HostKeyAlgorithms.Remove(name);
                         client.HostKeyReceived += (sender, args) =>
                         {
                             string actual; using (SHA256 sha = SHA256.Create()) actual = Convert.ToBase64String(sha.ComputeHash(args.HostKey)).TrimEnd('=');
-                            args.CanTrust = string.Equals(args.HostKeyName, hk[0], StringComparison.Ordinal) && string.Equals(actual, expected, StringComparison.Ordinal);
+                            args.CanTrust = string.Equals(args.HostKeyName, hostKeyParts[0], StringComparison.Ordinal) && string.Equals(actual, expected, StringComparison.Ordinal);
                             if (!args.CanTrust) { rejectedHostKey = true; ZapisLog("SFTP kljuc nije uskladen | algoritam=" + args.HostKeyName + " | SHA256=" + actual); }
                         };
                         stage = "SFTP spajanje";
@@ -285,9 +285,9 @@ namespace ZALVETIA
                      List<object[]> ira = new List<object[]>(), fakture = new List<object[]>(), prilozi = new List<object[]>();
                      using (MySqlCommand cm = new MySqlCommand("", c))
                      {
-                        List<string> jp = new List<string>(); for (int z = 0; z < part.Count; z++) { string p = "@j" + z; jp.Add(p); cm.Parameters.AddWithValue(p, part[z][4]); }
-                        cm.CommandText = "SELECT jir,oznaka,brojracuna,godina,broj,fis_pproces,neoporezivo,osnovica_5,porez_5,osnovica13,porez13,poreznaosnovicap,porezpod,ukupno,sifrapartnera,poreznibroj,iznos,porez,nadnevak,nadnevakisporuke,hzzo_broj_racuna_ozo FROM " + iraT + " WHERE jir IN (" + string.Join(",", jp) + ")";
-                        using (MySqlDataReader r = cm.ExecuteReader()) while (r.Read()) { object[] k = new object[r.FieldCount]; r.GetValues(k); ira.Add(k); }
+                        List<string> jirParams = new List<string>(); for (int j = 0; j < part.Count; j++) { string p = "@j" + j; jirParams.Add(p); cm.Parameters.AddWithValue(p, part[j][4]); }
+                        cm.CommandText = "SELECT jir,oznaka,brojracuna,godina,broj,fis_pproces,neoporezivo,osnovica_5,porez_5,osnovica13,porez13,poreznaosnovicap,porezpod,ukupno,sifrapartnera,poreznibroj,iznos,porez,nadnevak,nadnevakisporuke,hzzo_broj_racuna_ozo FROM " + iraT + " WHERE jir IN (" + string.Join(",", jirParams) + ")";
+                        using (MySqlDataReader r = cm.ExecuteReader()) while (r.Read()) { object[] values = new object[r.FieldCount]; r.GetValues(values); ira.Add(values); }
                      }
                      foreach (bool pdfPass in new bool[] { false, true })
                      using (MySqlCommand cm = new MySqlCommand("", c))
@@ -299,7 +299,7 @@ namespace ZALVETIA
                         for (int j = 0; j < part.Count; j++) { cm.Parameters.AddWithValue("@b" + j, part[j][5]); cm.Parameters.AddWithValue("@n" + j, MoneyText(part[j][6])); cm.Parameters.AddWithValue("@y" + j, MoneyText(part[j][7])); parts.Add("(" + (pdfPass ? "oznaka" : "knjiga") + "=@b" + j + " AND brojracuna=@n" + j + (pdfPass ? "" : " AND godina=@y" + j) + ")"); }
                         cm.CommandText = pdfPass ? "SELECT oznaka,brojracuna,pdffile FROM " + pdfT : "SELECT knjiga,brojracuna,godina,artikl,kolicina,iznos,porez,ukupno,neoporezivo,pdv_kategorija,pdv_stopa,pdv_oslobodjenje,kod_kpd,kod_iso,partner,jmj,cijena,cijenabp,iznosbp,mpc,porezposto FROM " + fakturaT;
                         cm.CommandText += " WHERE " + string.Join(" OR ", parts);
-                        using (MySqlDataReader r = cm.ExecuteReader()) while (r.Read()) { object[] k = new object[r.FieldCount]; r.GetValues(k); (pdfPass ? prilozi : fakture).Add(k); }
+                        using (MySqlDataReader r = cm.ExecuteReader()) while (r.Read()) { object[] values = new object[r.FieldCount]; r.GetValues(values); (pdfPass ? prilozi : fakture).Add(values); }
                      }
                      foreach (string[] exp in part)
                      {
@@ -310,19 +310,19 @@ namespace ZALVETIA
                         if (iraRows.Count != 1) { ok = false; reason.Add("IRA nema tocno jedno zaglavlje"); }
                         else
                         {
-                            object[] z = iraRows[0];
-                            if (Txt(z[1]) != exp[5] || Num(z[2]) != MoneyText(exp[6]) || Num(z[3]) != MoneyText(exp[7]) || Txt(z[4]) != exp[8] || Txt(z[5]) != exp[9] || Num(z[14]) != MoneyText(exp[18]) || Txt(z[15]) != exp[19] || Num(z[18]) != MoneyText(exp[20]) || Num(z[19]) != MoneyText(exp[21])) { ok = false; reason.Add("IRA identitet/partner/datum nije uskladen"); }
-                            if (Txt(z[20]) != exp[22].Trim()) { ok = false; reason.Add("IRA hzzo_broj_racuna_ozo nije uskladen s izvornim OZO brojem"); }
+                            object[] iraRow = iraRows[0];
+                            if (Txt(iraRow[1]) != exp[5] || Num(iraRow[2]) != MoneyText(exp[6]) || Num(iraRow[3]) != MoneyText(exp[7]) || Txt(iraRow[4]) != exp[8] || Txt(iraRow[5]) != exp[9] || Num(iraRow[14]) != MoneyText(exp[18]) || Txt(iraRow[15]) != exp[19] || Num(iraRow[18]) != MoneyText(exp[20]) || Num(iraRow[19]) != MoneyText(exp[21])) { ok = false; reason.Add("IRA identitet/partner/datum nije uskladen"); }
+                            if (Txt(iraRow[20]) != exp[22].Trim()) { ok = false; reason.Add("IRA hzzo_broj_racuna_ozo nije uskladen s izvornim OZO brojem"); }
                             // The eight database columns neoporezivo through porezpod map in order
                             // onto plan fields 10 to 17; the first mismatch stops the loop so the
                             // reason is added once.
-                            for (int v = 0; v < 8; v++) if (Num(z[6 + v]) != MoneyText(exp[10 + v])) { ok = false; reason.Add("IRA financijska polja nisu uskladena"); break; }
+                            for (int v = 0; v < 8; v++) if (Num(iraRow[6 + v]) != MoneyText(exp[10 + v])) { ok = false; reason.Add("IRA financijska polja nisu uskladena"); break; }
                             // Expected total is the sum of plan fields 10, 11, 13 and 15, e.g.
                             // 10.00 + 100.00 + 50.00 + 0.00 = 160.00; expected tax is fields 12,
                             // 14 and 16.
                             decimal dueHeader = MoneyText(exp[10]) + MoneyText(exp[11]) + MoneyText(exp[13]) + MoneyText(exp[15]);
                             decimal taxHeader = MoneyText(exp[12]) + MoneyText(exp[14]) + MoneyText(exp[16]);
-                            if (Num(z[16]) != dueHeader || Num(z[17]) != taxHeader) { ok = false; reason.Add("IRA iznos/porez nisu uskladeni"); }
+                            if (Num(iraRow[16]) != dueHeader || Num(iraRow[17]) != taxHeader) { ok = false; reason.Add("IRA iznos/porez nisu uskladeni"); }
                         }
                         if (itemRows.Count != items.Count) { ok = false; reason.Add("Broj stavki fakture nije uskladen"); }
                         foreach (string[] item in items)
@@ -331,8 +331,8 @@ namespace ZALVETIA
                             if (rowsItem.Count != 1) { ok = false; reason.Add("Nedostajuca ili ponovljena kategorija stavke"); }
                             else
                             {
-                                object[] z = rowsItem[0];
-                                if (Num(z[4]) != 1m || Num(z[5]) != MoneyText(item[3]) || Num(z[6]) != MoneyText(item[4]) || Num(z[7]) != MoneyText(item[5]) || Num(z[8]) != MoneyText(item[6]) || Txt(z[9]) != item[7] || Txt(z[10]) != item[8] || Txt(z[11]) != item[9] || Txt(z[12]) != item[10] || Txt(z[13]) != item[11] || Num(z[14]) != MoneyText(exp[18]) || Txt(z[15]) != "kom") { ok = false; reason.Add("Stavka fakture nije uskladena"); }
+                                object[] itemRow = rowsItem[0];
+                                if (Num(itemRow[4]) != 1m || Num(itemRow[5]) != MoneyText(item[3]) || Num(itemRow[6]) != MoneyText(item[4]) || Num(itemRow[7]) != MoneyText(item[5]) || Num(itemRow[8]) != MoneyText(item[6]) || Txt(itemRow[9]) != item[7] || Txt(itemRow[10]) != item[8] || Txt(itemRow[11]) != item[9] || Txt(itemRow[12]) != item[10] || Txt(itemRow[13]) != item[11] || Num(itemRow[14]) != MoneyText(exp[18]) || Txt(itemRow[15]) != "kom") { ok = false; reason.Add("Stavka fakture nije uskladena"); }
                                 decimal itemNet = MoneyText(item[3]), itemVat = MoneyText(item[4]), itemGross = MoneyText(item[5]);
                                 string[] cenaFields = new string[] { "cijena", "cijenabp", "iznosbp", "mpc" };
                                 // cijena, cijenabp and iznosbp must all equal the item net amount
@@ -341,7 +341,7 @@ namespace ZALVETIA
                                 decimal[] cenaValues = new decimal[] { itemNet, itemNet, itemNet, itemGross };
                                 for (int cenaIndex = 0; cenaIndex < cenaFields.Length; cenaIndex++)
                                 {
-                                    if (z[16 + cenaIndex] == null || z[16 + cenaIndex] == DBNull.Value || Num(z[16 + cenaIndex]) != cenaValues[cenaIndex]) { ok = false; reason.Add("Fakture " + item[2] + ": " + cenaFields[cenaIndex] + " nije uskladen s planom"); }
+                                    if (itemRow[16 + cenaIndex] == null || itemRow[16 + cenaIndex] == DBNull.Value || Num(itemRow[16 + cenaIndex]) != cenaValues[cenaIndex]) { ok = false; reason.Add("Fakture " + item[2] + ": " + cenaFields[cenaIndex] + " nije uskladen s planom"); }
                                 }
                                 if (itemNet + itemVat != itemGross) { ok = false; reason.Add("Fakture " + item[2] + ": zbroj osnovice i PDV-a nije jednak ukupnom iznosu"); }
                                 // Artikl odreduje porezposto i pdv_stopa.
@@ -357,9 +357,9 @@ namespace ZALVETIA
                                     // loop.
                                     default: ok = false; reason.Add("Nepoznat HZZO artikl u planu stavke"); continue;
                                 }
-                                if (z[20] == null || z[20] == DBNull.Value || Num(z[20]) != expectedPerc) { ok = false; reason.Add("Fakture " + item[2] + ": porezposto ne odgovara artiklu"); }
+                                if (itemRow[20] == null || itemRow[20] == DBNull.Value || Num(itemRow[20]) != expectedPerc) { ok = false; reason.Add("Fakture " + item[2] + ": porezposto ne odgovara artiklu"); }
                                 decimal parsedPdv;
-                                if (!decimal.TryParse(Txt(z[10]).Replace(',', '.'), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out parsedPdv) || parsedPdv != expectedPerc) { ok = false; reason.Add("Fakture " + item[2] + ": pdv_stopa ne odgovara artiklu"); }
+                                if (!decimal.TryParse(Txt(itemRow[10]).Replace(',', '.'), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out parsedPdv) || parsedPdv != expectedPerc) { ok = false; reason.Add("Fakture " + item[2] + ": pdv_stopa ne odgovara artiklu"); }
                             }
                         }
                         List<string[]> attachments = planAttachments[exp[3]].ToList();
