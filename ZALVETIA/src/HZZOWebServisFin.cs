@@ -207,7 +207,7 @@ dateReceivedTo +
 		{
 			// ContentLength must count bytes, not characters: "č" is one char but two UTF-8 bytes.
 			byte[] postData =
-				System.Text.Encoding.UTF8.GetBytes(
+				Encoding.UTF8.GetBytes(
 					soapXml);
 
 			HttpWebRequest request =
@@ -246,12 +246,12 @@ dateReceivedTo +
 				using (StreamReader reader =
 					new StreamReader(
 						response.GetResponseStream(),
-						System.Text.Encoding.UTF8))
+						Encoding.UTF8))
 				{
 					File.WriteAllText(
 						responseFile,
 						reader.ReadToEnd(),
-						System.Text.Encoding.UTF8);
+						Encoding.UTF8);
 				}
 			}
 			catch (WebException webEx)
@@ -263,12 +263,12 @@ dateReceivedTo +
 					using (StreamReader reader =
 						new StreamReader(
 							webEx.Response.GetResponseStream(),
-							System.Text.Encoding.UTF8))
+							Encoding.UTF8))
 					{
 						File.WriteAllText(
 							responseFile,
 							reader.ReadToEnd(),
-							System.Text.Encoding.UTF8);
+							Encoding.UTF8);
 					}
 				}
 
@@ -587,14 +587,14 @@ controlDateTo +
 		/// </summary>
 		private static string ReadIni(string section, string key)
 		{
-			string path = System.IO.Path.Combine(
+			string path = Path.Combine(
 				AppDomain.CurrentDomain.BaseDirectory,
 				"setupl.ini");
 
 			if (!File.Exists(path))
 				throw new Exception("INI file not found: " + path);
 
-			foreach (string line in File.ReadAllLines(path, System.Text.Encoding.Default))
+			foreach (string line in File.ReadAllLines(path, Encoding.Default))
 			{
 				if (line.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase))
 				{
