@@ -43,14 +43,7 @@ namespace ZALVETIA
 
             try
             {
-                // MySQL connection string s portom + CharSet=cp1250, TLS kad ga server nudi;
-                // lozinku upisuje builder, pa ';' ili '=' u njoj ne kvare string
-                string cs =
-                    $"Server={server};Port={port};Database={database};Uid={user};" +
-                    $"SslMode=Preferred;AllowUserVariables=true;" +
-                    $"CharSet=cp1250;TreatTinyAsBoolean=false;DefaultCommandTimeout=600;";
-                cs = new MySqlConnectionStringBuilder(cs) { Password = pass }.ConnectionString;
-                conn = new MySqlConnection(cs);
+                conn = new MySqlConnection(ConnectionString(server, port, database, user, pass));
                 conn.Open();
 
                 reader = new MySqlCommand(naredba, conn).ExecuteReader();
@@ -169,6 +162,19 @@ namespace ZALVETIA
             vrstaRezultata = 0;
         }
 
+        /// <summary>
+        /// MySQL connection string s portom + CharSet=cp1250, TLS kad ga server nudi; lozinku
+        /// upisuje builder, pa ';' ili '=' u njoj ne kvare string.
+        /// </summary>
+        private static string ConnectionString(string server, int port, string database, string user, string pass)
+        {
+            string cs =
+                $"Server={server};Port={port};Database={database};Uid={user};" +
+                $"SslMode=Preferred;AllowUserVariables=true;" +
+                $"CharSet=cp1250;TreatTinyAsBoolean=false;DefaultCommandTimeout=600;";
+            return new MySqlConnectionStringBuilder(cs) { Password = pass }.ConnectionString;
+        }
+
         private static void LogError(string server, string msg)
         {
             try
@@ -189,14 +195,8 @@ namespace ZALVETIA
             try
             {
                 // SOURCE i DEST connection stringovi
-                string srcCs = $"Server={src_host};Port={src_port};Database={src_db};Uid={src_user};" +
-                               $"SslMode=Preferred;AllowUserVariables=true;" +
-                               $"CharSet=cp1250;TreatTinyAsBoolean=false;DefaultCommandTimeout=600;";
-                string dstCs = $"Server={dst_host};Port={dst_port};Database={dst_db};Uid={dst_user};" +
-                               $"SslMode=Preferred;AllowUserVariables=true;" +
-                               $"CharSet=cp1250;TreatTinyAsBoolean=false;DefaultCommandTimeout=600;";
-                srcCs = new MySqlConnectionStringBuilder(srcCs) { Password = src_pass }.ConnectionString;
-                dstCs = new MySqlConnectionStringBuilder(dstCs) { Password = dst_pass }.ConnectionString;
+                string srcCs = ConnectionString(src_host, src_port, src_db, src_user, src_pass);
+                string dstCs = ConnectionString(dst_host, dst_port, dst_db, dst_user, dst_pass);
 
                 // razdvoji schema i tablicu
                 SplitTableName(src_table, out string srcSchema, out string srcTable);
